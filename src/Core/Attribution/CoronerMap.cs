@@ -1,0 +1,75 @@
+#pragma warning disable CS8625
+using System;
+
+namespace AfterlifeArcade.Core.Attribution
+{
+    /// <summary>
+    /// Raw cause strings to KillerTag, by keyword.
+    ///
+    /// <para>First match wins, so a longer keyword comes before a shorter one it contains:
+    /// the cruiser's explosion before the cruiser itself, ButlerBee before Bee.</para>
+    /// </summary>
+    public static class CoronerMap
+    {
+        /// <summary>Ordered pairs. Match is ordinal case-insensitive contains.</summary>
+        private static readonly (string Keyword, KillerTag Tag)[] Keywords =
+        {
+            // Vehicles: the explosion before the cruiser itself
+            ("CruiserExplo", KillerTag.CruiserExplosion), ("VehicleExplo", KillerTag.CruiserExplosion),
+            ("Cruiser", KillerTag.Cruiser),      ("Vehicle", KillerTag.Cruiser),
+            // Named monsters
+            ("Bracken", KillerTag.Bracken), ("Flowerman", KillerTag.Bracken),
+            ("CoilHead", KillerTag.Coil), ("Coilhead", KillerTag.Coil), ("SpringMan", KillerTag.Coil),
+            ("Masked", KillerTag.Masked), ("Mimic", KillerTag.Masked), ("HauntedMask", KillerTag.Masked),
+            ("Sapsucker", KillerTag.Kiwi), ("Kiwi", KillerTag.Kiwi),
+            ("ForestGiant", KillerTag.Giant), ("ForestKeeper", KillerTag.Giant), ("Giant", KillerTag.Giant),
+            ("Nutcracker", KillerTag.Nutcracker),
+            ("Barber", KillerTag.Barber), ("ClaySurgeon", KillerTag.Barber),
+            ("GhostGirl", KillerTag.GhostGirl), ("DressGirl", KillerTag.GhostGirl),
+            ("OldBird", KillerTag.RadMech), ("RadMech", KillerTag.RadMech),
+            ("ButlerBee", KillerTag.Butler), // before generic bees
+            ("Bees", KillerTag.Bees), ("Bee", KillerTag.Bees),
+            ("Leviathan", KillerTag.Leviathan), ("SandWorm", KillerTag.Leviathan), ("Worm", KillerTag.Leviathan),
+            ("Jester", KillerTag.Jester),
+            ("EyelessDog", KillerTag.Eyeless), ("MouthDog", KillerTag.Eyeless),
+            ("Thumper", KillerTag.Thumper), ("Crawler", KillerTag.Thumper),
+            ("Spider", KillerTag.Spider),
+            ("SnareFlea", KillerTag.Snare), ("Centipede", KillerTag.Snare),
+            ("HoardingBug", KillerTag.Hoarder), ("HoarderBug", KillerTag.Hoarder),
+            ("Hygrodere", KillerTag.Blob), ("Blob", KillerTag.Blob), ("Slime", KillerTag.Blob),
+            ("BaboonHawk", KillerTag.Baboon), ("BaboonBird", KillerTag.Baboon),
+            ("KidnapperFox", KillerTag.Fox), ("BushWolf", KillerTag.Fox), ("Fox", KillerTag.Fox),
+            ("Maneater", KillerTag.Maneater), ("CaveDweller", KillerTag.Maneater),
+            ("Butler", KillerTag.Butler),
+            ("SporeLizard", KillerTag.Puffer), ("Puffer", KillerTag.Puffer),
+            ("Puma", KillerTag.Puma),
+            ("CadaverBloom", KillerTag.Cadaver), ("Cadaver", KillerTag.Cadaver),
+            // Machines
+            ("Landmine", KillerTag.Mine), ("Mine", KillerTag.Mine),
+            ("Turret", KillerTag.Turret),
+            ("SpikeTrap", KillerTag.Spike), ("Spike", KillerTag.Spike),
+            ("Jetpack", KillerTag.Jetpack),
+            // Environment and self
+            ("Quicksand", KillerTag.Quicksand), ("Drown", KillerTag.Drown),
+            ("Abandon", KillerTag.LeftBehind), ("LeftBehind", KillerTag.LeftBehind),
+            ("Company", KillerTag.Company),
+            ("Player", KillerTag.HumanPlayer), ("Shovel", KillerTag.HumanPlayer),
+            ("Shotgun", KillerTag.HumanPlayer), ("Knife", KillerTag.HumanPlayer),
+            ("Gravity", KillerTag.Gravity), ("Fall", KillerTag.Gravity),
+        };
+
+        /// <summary>Mapped tag, or null when nothing matches.</summary>
+        public static KillerTag? TryMap(string key)
+        {
+            // Null or empty yields null without scanning.
+            if (string.IsNullOrEmpty(key)) return null;
+            // The list is scanned in order and the first contained keyword decides, ignoring case.
+            // A key holding both "Player" and "Fall" maps to HumanPlayer, because "Player" comes
+            // first. Any new keyword that contains an existing one must go before it, or it will
+            // never match.
+            foreach (var (kw, tag) in Keywords)
+                if (key.IndexOf(kw, StringComparison.OrdinalIgnoreCase) >= 0) return tag;
+            return null;
+        }
+    }
+}
