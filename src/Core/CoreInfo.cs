@@ -12,4 +12,10 @@ namespace AfterlifeArcade.Core
             return "AfterlifeArcade.Core protocol v" + FormatVersion;
         }
     }
+
+    public static class ArcadeProtocol
+    {
+        /// <summary>The mod version a host reports by default.</summary>
+        public const string Version = "0.7.1";
+    }
 }

@@ -66,7 +66,7 @@ public static class KillerResolver
                 if (f.HeldJetpack == true) return Exact(KillerTag.Jetpack);
                 var giant = Pick(f, new[] { CandidateKind.Giant }, HeuristicRangeM);
                 return giant.HasValue
-                    ? new KillerResult(KillerTag.Giant, Engaged: true)
+                    ? new KillerResult(KillerTag.Giant, approx: true)
                     : Exact(KillerTag.Fall);
 
             case DeathCause.Stabbing:
@@ -79,7 +79,7 @@ public static class KillerResolver
                 var bees = Pick(f, new[] { CandidateKind.Bees }, HeuristicRangeM);
                 return bees.HasValue
                     ? Exact(KillerTag.Bees)
-                    : new KillerResult(anim == 3 ? KillerTag.Bees : KillerTag.MapHazard, Engaged: true);
+                    : new KillerResult(anim == 3 ? KillerTag.Bees : KillerTag.MapHazard, approx: true);
             }
 
             case DeathCause.Gunshots:
@@ -87,7 +87,7 @@ public static class KillerResolver
 
             case DeathCause.Bludgeoning:
                 // Always Teamkill. It is exact only when a recent player hit was recorded.
-                return new KillerResult(KillerTag.Teamkill, Engaged: !f.RecentPlayerHit);
+                return new KillerResult(KillerTag.Teamkill, approx: !f.RecentPlayerHit);
 
             case DeathCause.Unknown:
                 // Animation 1 is checked before the body check, so Ghost girl wins even when no
@@ -95,11 +95,11 @@ public static class KillerResolver
                 if (anim == 1) return Exact(KillerTag.GhostGirl);
                 if (!f.Body)
                 {
-                    // Both outcomes are Engaged: a Leviathan within 20 m, else out of bounds.
+                    // Both outcomes are approx: a Leviathan within 20 m, else out of bounds.
                     var lev = Pick(f, new[] { CandidateKind.Leviathan }, LeviathanRangeM);
                     return lev.HasValue
-                        ? new KillerResult(KillerTag.Leviathan, Engaged: true)
-                        : new KillerResult(KillerTag.OutOfBounds, Engaged: true);
+                        ? new KillerResult(KillerTag.Leviathan, approx: true)
+                        : new KillerResult(KillerTag.OutOfBounds, approx: true);
                 }
                 // This is reached only with a body. A null CompanyLevel counts as false.
                 if (f.CompanyLevel == true) return Exact(KillerTag.Company);
@@ -107,7 +107,7 @@ public static class KillerResolver
 
             case DeathCause.Burning:
                 return anim == 6 ? Exact(KillerTag.OldBird)
-                                 : new KillerResult(KillerTag.MapHazard, Engaged: true);
+                                 : new KillerResult(KillerTag.MapHazard, approx: true);
 
             case DeathCause.Blast:
                 if (anim == 6) return Exact(KillerTag.CruiserExplosion);
@@ -116,8 +116,8 @@ public static class KillerResolver
                 // An Old Bird close to the blast is named as the killer.
                 var blastNear = Pick(f, new[] { CandidateKind.OldBird }, 16f);
                 return blastNear.HasValue
-                    ? new KillerResult(KillerTag.OldBird, Engaged: true)
-                    : new KillerResult(KillerTag.Explosion, Engaged: true);
+                    ? new KillerResult(KillerTag.OldBird, approx: true)
+                    : new KillerResult(KillerTag.Explosion, approx: true);
 
             case DeathCause.Mauling:
                 // Animation 8 narrows the set to fox and bloom. It still names KidnapperFox when
@@ -141,7 +141,7 @@ public static class KillerResolver
                 {
                     var bloom = Pick(f, new[] { CandidateKind.CadaverBloom }, HeuristicRangeM);
                     return bloom.HasValue
-                        ? new KillerResult(KillerTag.CadaverBloom, Engaged: true)
+                        ? new KillerResult(KillerTag.CadaverBloom, approx: true)
                         : Exact(KillerTag.Quicksand);
                 }
                 if (anim == 0)
@@ -149,16 +149,16 @@ public static class KillerResolver
                     var flea = Pick(f, new[] { CandidateKind.SnareFlea }, HeuristicRangeM);
                     // SnareFlea is named either way. It is exact only when a flea candidate was
                     // found.
-                    return new KillerResult(KillerTag.SnareFlea, Engaged: !flea.HasValue);
+                    return new KillerResult(KillerTag.SnareFlea, approx: !flea.HasValue);
                 }
-                return new KillerResult(KillerTag.Masked, Engaged: true);
+                return new KillerResult(KillerTag.Masked, approx: true);
 
-            default: return new KillerResult(KillerTag.Unknown, Engaged: true);
+            default: return new KillerResult(KillerTag.Unknown, approx: true);
         }
     }
 
     private static KillerResult Exact(KillerTag tag)
-        => new KillerResult(tag, Engaged: false);
+        => new KillerResult(tag, approx: false);
 
     /// <summary>Heuristic window: nearest in-range candidate from the set, else the given
     /// fallback tag; either way Engaged=true.</summary>
@@ -166,7 +166,7 @@ public static class KillerResolver
     {
         var pick = Pick(f, set, HeuristicRangeM);
         // The fallback is used only when Pick finds nothing.
-        return new KillerResult(pick.HasValue ? KillerTags.OfEnemy(pick.Value) : fallback, Engaged: true);
+        return new KillerResult(pick.HasValue ? KillerTags.OfEnemy(pick.Value) : fallback, approx: true);
     }
 
     /// <summary>

@@ -500,8 +500,8 @@ namespace AfterlifeArcade.Core.Bets
                         var o = outcome(m.Subject);
                         if (o == SubjectOutcome.Gone) // left without dying: no decision to settle on
                         { RefundAll(m, settled); break; }
-                        // Any outcome other than Gone or Survived settles as No.
-                        Pay(m, 1u << (o == SubjectOutcome.Survived ? BetMarket.Yes : BetMarket.No), settled);
+                        // Any outcome other than Gone or Alive settles as No.
+                        Pay(m, 1u << (o == SubjectOutcome.Alive ? BetMarket.Yes : BetMarket.No), settled);
                         break;
                     }
                     case MarketKind.Haul:
@@ -587,7 +587,7 @@ namespace AfterlifeArcade.Core.Bets
                 // Losers get 0 and no ledger entry, but they are still listed in the payouts.
                 if (pay[i] > 0)
                     _ledger.Credit(b.Key, pay[i],
-                        refunded ? EctoReason.BetRefund : EctoReason.BetWin);
+                        refunded ? EctoReason.BetRefund : EctoReason.BetPayout);
                 s.Payouts.Add(new BetPayout(b.Key, b.BettorSlot, pay[i], refunded, b.Stake, b.Option));
             }
             // A market is Refunded only when live bets existed and none won. With no live bets at

@@ -74,14 +74,14 @@ namespace AfterlifeArcade.Core.Bingo
             Death(BingoSquare.FedToCompany, "Fed to the Company", c => c.IsCompany, false, KillerTag.Company);
 
             // all killed by a specific enemy: enumerate the enemy KillerTags
-            for (var k = KillerTag.Bracken; k <= KillerTag.Earthquake; k++)
+            for (var k = KillerTag.Bracken; k <= KillerTag.CadaverBloom; k++)
             {
                 // kind is a per-pass local so each lambda captures its own enemy. The for-loop
                 // variable k is shared by every pass.
                 var kind = EnemyFor(k);
                 var tag = k;
                 // The square id is the KillerTag's numeric value cast to BingoSquare. Tags from
-                // Bracken to Earthquake must share numbers with their BingoSquare entries.
+                // Bracken to CadaverBloom must share numbers with their BingoSquare entries.
                 Death((BingoSquare)k, "Killed by " + KillerTags.Name(k),
                     c => !c.IsCompany && c.Enemies.Contains(kind), false, tag);
             }
@@ -159,7 +159,7 @@ namespace AfterlifeArcade.Core.Bingo
         {
             // The first candidate kind whose tag matches wins. None is returned when no kind
             // matches.
-            for (var c = CandidateKind.Bracken; c <= CandidateKind.MaskedEnforcer; c++)
+            for (var c = CandidateKind.Bracken; c <= CandidateKind.OtherEnemy; c++)
                 if (KillerTags.OfEnemy(c) == tag) return c;
             return CandidateKind.None;
         }

@@ -11,12 +11,12 @@ namespace AfterlifeArcade.Core.Bingo
         public int LineEcto { get; set; } = 10;
         public int BlackoutEcto { get; set; } = 100;
         /// <summary>
-        /// The default is FromDeath, the first enum member.
+        /// The default is WholeRound, the first enum member.
         /// </summary>
         public CountMode CountMode
         {
             get; set;
-        } // what to count toward a card: events after the deal by default, or the whole round
+        } // what to count toward a card: the whole round by default, or events after the deal
 
         public void Validate()
         {

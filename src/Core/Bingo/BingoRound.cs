@@ -7,8 +7,6 @@ namespace AfterlifeArcade.Core.Bingo
 {
     // One round of cards. Cards come from the round's seeded generator,
     // so the same seed and order of deals rebuild the same cards.
-    public enum CountMode { FromDeath, CrewWide }
-
     public sealed class HeldCard
     {
         internal HeldCard(PlayerKey key, byte slot, BingoCard card, ushort issuedSeq)
@@ -85,7 +83,7 @@ namespace AfterlifeArcade.Core.Bingo
         {
             if (!Active || _cards.ContainsKey(key)) return CardOf(key);
             // IssuedSeq is the log's last seq at deal time. FromDeath replays only rows newer than
-            // that, while CrewWide replays the whole log and can pay out at once.
+            // that, while WholeRound replays the whole log and can pay out at once.
             var held = new HeldCard(key, slot, card, log.LastSeq);
             foreach (var e in log.Rows)
                 if (_cfg.CountMode != CountMode.FromDeath || e.Seq > held.IssuedSeq) card.Mark(e);

@@ -81,7 +81,7 @@ public sealed class PracticeSession
         _sim.Update(localNowMs, _events);
         foreach (var ev in _events)
         {
-            if (ev.Kind == QteEventKind.RoundStarted)
+            if (ev.Kind == QteEventKind.RoundScheduled)
             {
                 // The prompt's time and key come from the sim's current round, just started.
                 Current = new QteClientRound(ev.Round, _sim.PromptAtMs, _sim.Key);

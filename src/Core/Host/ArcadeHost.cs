@@ -251,7 +251,7 @@ namespace AfterlifeArcade.Core.Host
             // roster to the members that were just dismissed.
             _sentRosterVersion = _lobby.Version;
             if (scoreboardToast && _scores.HasTodayActivity && _known.Count > 0)
-                Send(Sorted(_known), ScoreboardMsg.From(_scores, toast: true, final: true));
+                Send(Sorted(_known), ScoreboardMsg.From(_scores, toast: true, todayOnly: true));
         }
 
         /// <summary>Reset today's scoreboard counters.</summary>

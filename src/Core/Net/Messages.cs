@@ -240,7 +240,7 @@ namespace AfterlifeArcade.Core.Net
         }
 
         /// <summary>Build from a scoreboard, clamping every number to its wire width and the line cap.</summary>
-        public static ScoreboardMsg From(Scoreboard board, bool toast, bool todayOnly)
+        public static ScoreboardMsg From(Scoreboard board, bool toast = false, bool todayOnly = false)
         {
             ScoreboardMsg m = new ScoreboardMsg { Toast = toast };
             // Lines are taken in the board's sorted order, so the cap keeps the first 32 of that

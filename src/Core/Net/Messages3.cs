@@ -296,11 +296,11 @@ namespace AfterlifeArcade.Core.Net
                     Status = (MarketStatus)r.Byte(),
                     Subject = r.Byte(),
                 };
-                // Kinds outside RoundWinner..GhostCount and statuses outside Open..Void are
+                // Kinds outside NextToDie..HaulRange and statuses outside Open..Refunded are
                 // refused.
-                if ((byte)m.Kind < (byte)MarketKind.RoundWinner || (byte)m.Kind > (byte)MarketKind.GhostCount)
+                if ((byte)m.Kind < (byte)MarketKind.NextToDie || (byte)m.Kind > (byte)MarketKind.HaulRange)
                     throw new PacketFormatException("bad market kind");
-                if ((byte)m.Status < (byte)MarketStatus.Open || (byte)m.Status > (byte)MarketStatus.Void)
+                if ((byte)m.Status < (byte)MarketStatus.Open || (byte)m.Status > (byte)MarketStatus.Refunded)
                     throw new PacketFormatException("bad market status");
                 byte masks = r.Byte();
                 // Only bits 1 and 2 may be set, and each set bit is followed by one uint.
@@ -380,10 +380,10 @@ namespace AfterlifeArcade.Core.Net
             MarketKind = (MarketKind)r.Byte();
             Subject = r.Byte();
             Result = (SettleResult)r.Byte();
-            if ((byte)MarketKind < (byte)MarketKind.RoundWinner || (byte)MarketKind > (byte)MarketKind.GhostCount)
+            if ((byte)MarketKind < (byte)MarketKind.NextToDie || (byte)MarketKind > (byte)MarketKind.HaulRange)
                 throw new PacketFormatException("bad market kind");
-            // Results outside Win..Void are refused.
-            if ((byte)Result < (byte)SettleResult.Win || (byte)Result > (byte)SettleResult.Void)
+            // Results outside Won..PartialRefund are refused.
+            if ((byte)Result < (byte)SettleResult.Won || (byte)Result > (byte)SettleResult.PartialRefund)
                 throw new PacketFormatException("bad result");
             WinMask = r.UInt();
             int nOptions = r.Count(32);

@@ -23,6 +23,13 @@ public sealed class RoundConfig
     }
 }
 
+public enum RoundEventKind
+{
+    Scheduled,
+    Resolved,
+    Finished,
+}
+
 // One message the orchestrator wants put on the wire.
 public readonly struct RoundEvent
 {
