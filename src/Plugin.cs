@@ -124,7 +124,7 @@ namespace AfterlifeArcade
 
         private void Patch(System.Type patchClass)
         {
-            try { _harmony.PatchAll(patchClass); }
+            try { _harmony.CreateClassProcessor(patchClass).Patch(); }
             catch (System.Exception ex) { Log.Error("AfterlifeArcade: patching " + patchClass.Name + " failed, that feature is disabled: " + ex); }
         }
     }

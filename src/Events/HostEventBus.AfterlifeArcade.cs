@@ -187,6 +187,8 @@ namespace AfterlifeArcade.Events
                 Core.OnEvent(GameEventKind.MineExploded, -1, Now);
         }
 
+        internal void Once(GameEventKind kind) => Once(kind, 0);
+
         internal void Once(GameEventKind kind, long id, int subject = -1)
         {
             if (!Active) return;

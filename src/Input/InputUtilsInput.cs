@@ -2,6 +2,7 @@ using System;
 using AfterlifeArcade.Core;
 using LethalCompanyInputUtils.Api;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityInput = UnityEngine.InputSystem;
 
 namespace AfterlifeArcade.Input;

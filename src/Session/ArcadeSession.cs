@@ -205,7 +205,7 @@ internal static class ArcadeSession
     }
 
     /// <summary>Round ended. Clears the overlay and returns the session to "alive" configuration.</summary>
-    internal static void OnRoundEnd(EndReason reason, bool scoreboardToast)
+    internal static void OnRoundEnd(EndReason reason, bool notify = true)
     {
         if (_client is null) return;
 
@@ -217,7 +217,7 @@ internal static class ArcadeSession
         // the side round.
         if (_host is { } host)
         {
-            host.EndSession(reason, NetClock.ServerMs, scoreboardToast);
+            host.EndSession(reason, NetClock.ServerMs, notify);
             if (reason == EndReason.NewRound)
             {
                 host.NewDay();

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using AfterlifeArcade.Core.Economy;
 using GameNetcodeStuff;
 using Lc.Common;
 using UnityEngine;
@@ -125,7 +126,7 @@ internal static class GameBridge
     {
         PlayerControllerB? pc = PlayerAt(slot);
         return pc == null
-            ? new PlayerKey(unchecked((ulong)System.Math.Max(0, slot)), steam: false)
+            ? new PlayerKey(unchecked((ulong)System.Math.Max(0, slot)), isSteam: false)
             : PlayerKey.From(pc.playerSteamId, pc.actualClientId);
     }
 

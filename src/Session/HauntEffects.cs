@@ -35,7 +35,7 @@ namespace AfterlifeArcade.Session
                     // Taps beside the target, while the target is still there.
                     if (target != null)
                     {
-                        var jitter = Random.insideUnitSphere * 1.5f;
+                        var jitter = UnityEngine.Random.insideUnitSphere * 1.5f;
                         // Spread is only horizontal, within 1.5 units of the target; the height is
                         // fixed at 0.5 above its position.
                         jitter.y = 0.5f;

@@ -115,7 +115,7 @@ namespace AfterlifeArcade.Session
             if (!Core.RoundOpen) return; // nothing to settle without an open round
             long now = NetClock.ServerMs;
             // Pending events go in first so they count toward this settlement.
-            Bus.FlushPending(now, considerShips: true);
+            Bus.FlushPending(now, force: true);
             Core.Settle(bodiesInsured, haul, Outcome, now);
         }
 

@@ -443,7 +443,7 @@ namespace AfterlifeArcade.UI
                 _toast.Enqueue(t.Title, t.Body, t.Good ? ArcadeTheme.Good : ArcadeTheme.Accent,
                     t.Kind == SideToastKind.RoundResults ? 10f : 5f);
                 if (t.Kind == SideToastKind.Bingo || t.Kind == SideToastKind.Bet)
-                    Sfx.Play(t.Good ? SfxKind.Won : SfxKind.Wrong);
+                    Sfx.Play(t.Good ? SfxKind.Win : SfxKind.Bad);
             });
         }
 
@@ -768,7 +768,7 @@ namespace AfterlifeArcade.UI
             if (!m.IsParticipant) return;
             // Place 1 is the winner. Any other place, including 0 for a slot that left, plays the
             // losing sound.
-            Sfx.Play(m.End.Places[m.LocalSlot] == 1 ? SfxKind.Won : SfxKind.Lost);
+            Sfx.Play(m.End.Places[m.LocalSlot] == 1 ? SfxKind.Win : SfxKind.GameOver);
         }
 
         private Screen PickScreen(ArcadeClient c)

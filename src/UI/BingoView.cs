@@ -141,9 +141,9 @@ namespace AfterlifeArcade.UI
                 ArcadeOverlay.SetText(c.Label, BingoCatalog.Label(sq, haulLine));
                 c.Bg.color = marked ? CellMarked : CellBg;
                 c.Label.color = marked ? Color.black : CellText;
-                // Stamp shows only on marked squares that hold a real square, not None.
-                if (c.Stamp.gameObject.activeSelf != (marked && sq != BingoSquare.None))
-                    c.Stamp.gameObject.SetActive(marked && sq != BingoSquare.None);
+                // Stamp shows only on marked squares that hold a real square, not Free.
+                if (c.Stamp.gameObject.activeSelf != (marked && sq != BingoSquare.Free))
+                    c.Stamp.gameObject.SetActive(marked && sq != BingoSquare.Free);
             }
         }
 
