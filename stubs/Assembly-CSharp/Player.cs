@@ -33,6 +33,7 @@ namespace GameNetcodeStuff
         {
             if (!GameNet.ServerRpc(this, nameof(KillPlayerServerRpc), playerId, spawnBody, bodyVelocity, causeOfDeath, deathAnimation)) return;
             if (isPlayerDead) return;
+            __rpc_exec_stage = __RpcExecStage.Send; // the server sends the ClientRpc from here
             KillPlayerClientRpc(playerId, spawnBody, bodyVelocity, causeOfDeath, deathAnimation, Vector3.zero);
         }
 
@@ -61,6 +62,7 @@ namespace GameNetcodeStuff
             if (isPlayerDead || !isPlayerControlled) return;
             health -= damageAmount;
             Console.WriteLine("[game] " + playerUsername + " was hit for " + damageAmount + " by player " + playerWhoHit);
+            __rpc_exec_stage = __RpcExecStage.Send;
             if (health <= 0) KillPlayerClientRpc((int)playerClientId, true, hitDirection, (int)CauseOfDeath.Bludgeoning, 1, Vector3.zero);
         }
 

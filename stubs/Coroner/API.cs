@@ -1,6 +1,8 @@
 // Stand-in for the Coroner mod's API: the host program records a player's cause of death as
-// Coroner's language tag (e.g. "DeathEnemyBracken"), and GetCauseOfDeath returns it.
+// Coroner's language tag (e.g. "DeathEnemyBracken"), and GetCauseOfDeath returns it. Like the
+// mod, it tells the host of a cause recorded on a client.
 using GameNetcodeStuff;
+using Unity.Netcode;
 
 namespace Coroner
 {
@@ -18,6 +20,7 @@ namespace Coroner
 
     public static class API
     {
+        private const string Message = "coroner.cause";
         private static readonly Dictionary<PlayerControllerB, AdvancedCauseOfDeath> Causes = new(ReferenceEqualityComparer.Instance);
 
         /// <summary>The cause recorded for the player; null when none is.</summary>
@@ -27,8 +30,20 @@ namespace Coroner
         /// <summary>Records the player's cause of death; null clears it (e.g. on revive).</summary>
         public static void SetCauseOfDeath(PlayerControllerB player, string? languageTag)
         {
-            if (languageTag == null) Causes.Remove(player);
+            if (string.IsNullOrEmpty(languageTag)) Causes.Remove(player);
             else Causes[player] = new AdvancedCauseOfDeath(languageTag);
+            var nm = NetworkManager.Singleton;
+            if (nm != null && nm.IsConnectedClient && !nm.IsServer)
+                nm.CustomMessagingManager.SendNamedMessage(Message, NetworkManager.ServerClientId,
+                    System.Text.Encoding.UTF8.GetBytes((int)player.playerClientId + "|" + languageTag));
         }
+
+        static API() => NetworkManager.OnStarted += nm => nm.CustomMessagingManager.RegisterNamedMessageHandler(Message, (_, data) =>
+        {
+            var parts = System.Text.Encoding.UTF8.GetString(data).Split('|', 2);
+            var players = StartOfRound.Instance?.allPlayerScripts;
+            if (nm.IsServer && players != null && int.TryParse(parts[0], out int slot) && slot >= 0 && slot < players.Length)
+                SetCauseOfDeath(players[slot], parts[1].Length > 0 ? parts[1] : null);
+        });
     }
 }
