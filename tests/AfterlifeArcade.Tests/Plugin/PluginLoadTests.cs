@@ -1,28 +1,28 @@
 using AfterlifeArcade.Session;
-using BepInEx;
-using BepInEx.Bootstrap;
-using BepInEx.Logging;
 using UnityEngine;
 using Xunit;
 
 namespace AfterlifeArcade.Tests.Plugin;
 
-public class PluginLoadTests
+[Collection("Game")]
+public class PluginLoadTests(GameFixture game)
 {
     [Fact]
     public void BepInExLoadsThePluginAndItsPatches()
     {
-        var lines = new List<string>();
-        ManualLogSource.LineLogged += lines.Add;
-        Paths.ConfigPath = Directory.CreateTempSubdirectory("arcade-load").FullName;
-        Chainloader.PluginInfos["LethalNetworkAPI"] = new PluginInfo(new BepInPlugin("LethalNetworkAPI", "LethalNetworkAPI", "3.4.2"), "LethalNetworkAPI.dll");
-
-        var plugin = Chainloader.LoadPlugin(typeof(AfterlifeArcade.Plugin), "AfterlifeArcade.dll");
-        ManualLogSource.LineLogged -= lines.Add;
-
-        Assert.NotNull(plugin);
-        Assert.Contains(lines, l => l.Contains("AfterlifeArcade 0.7.1 loaded (AfterlifeArcade.Core protocol v5)"));
-        Assert.DoesNotContain(lines, l => l.Contains("patching") && l.Contains("failed"));
+        Assert.Contains(game.Log, l => l.Contains("AfterlifeArcade 0.7.1 loaded (AfterlifeArcade.Core protocol v5)"));
+        Assert.DoesNotContain(game.Log, l => l.Contains("patching") && l.Contains("failed"));
         Assert.NotEmpty(UnityEngine.Object.FindObjectsByType<ArcadeRunner>(FindObjectsSortMode.None));
+    }
+
+    [Fact]
+    public void TheHostStartsAnArcadeSessionAndItsDeadPlayerSeesTheLobby()
+    {
+        Assert.Contains(game.Log, l => l.Contains("Arcade host session started"));
+        game.Do("die");
+        game.Run(3.5);
+        Assert.Contains("Waiting for players: 1/2 ready", game.Screen);
+        game.Do("revive", 0.5);
+        Assert.DoesNotContain("Waiting for players", game.Screen);
     }
 }
