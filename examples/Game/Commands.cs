@@ -20,7 +20,7 @@ host:  land [moon] [weather] | leave [scrap] [bodies] | revive | gameover | fire
        leaveearly | midnight | poweroff | killenemy | spawn <enemy> [near <slot>] | sell <values...>";
 
     private readonly GameWorld _w;
-    private readonly List<(double At, int Frames, Action Release)> _releases = new();
+    private readonly List<(double At, Action Release)> _releases = new();
 
     public Commands(GameWorld world) { _w = world; }
 
@@ -29,15 +29,13 @@ host:  land [moon] [weather] | leave [scrap] [bodies] | revive | gameover | fire
 
     public bool Quit { get; private set; }
 
-    /// <summary>Once a frame: controls whose press has run its time are let go.</summary>
+    /// <summary>After each frame: controls whose press has run its time are let go (a tap lasts one frame).</summary>
     public void Tick()
     {
         for (int i = _releases.Count - 1; i >= 0; i--)
         {
-            var r = _releases[i];
-            if (r.Frames > 0) { _releases[i] = (r.At, r.Frames - 1, r.Release); continue; }
-            if (Time.realtimeSinceStartupAsDouble < r.At) continue;
-            r.Release();
+            if (Time.realtimeSinceStartupAsDouble < _releases[i].At) continue;
+            _releases[i].Release();
             _releases.RemoveAt(i);
         }
     }
@@ -187,19 +185,19 @@ host:  land [moon] [weather] | leave [scrap] [bodies] | revive | gameover | fire
     private static InputControl Find(string path)
         => InputSystem.FindControl(path) ?? throw new ArgumentException("no control at " + path);
 
-    /// <summary>Presses a button; it is let go after <paramref name="ms"/>, or after one frame.</summary>
+    /// <summary>Presses a button; it is let go after <paramref name="ms"/>, or after the next frame.</summary>
     private void Press(InputControl c, int ms)
     {
         var b = c as ButtonControl ?? throw new ArgumentException(c.path + " is not a button");
         b.Press();
-        _releases.Add((Time.realtimeSinceStartupAsDouble + ms / 1000.0, 1, b.Release));
+        _releases.Add((Time.realtimeSinceStartupAsDouble + ms / 1000.0, b.Release));
     }
 
-    /// <summary>Pushes a stick; it springs back after <paramref name="ms"/>, or after one frame.</summary>
+    /// <summary>Pushes a stick; it springs back after <paramref name="ms"/>, or after the next frame.</summary>
     private void Move(InputControl c, float x, float y, int ms)
     {
         var v = c as Vector2Control ?? throw new ArgumentException(c.path + " is not a stick");
         v.Set(new Vector2(x, y));
-        _releases.Add((Time.realtimeSinceStartupAsDouble + ms / 1000.0, 1, () => v.Set(Vector2.zero)));
+        _releases.Add((Time.realtimeSinceStartupAsDouble + ms / 1000.0, () => v.Set(Vector2.zero)));
     }
 }

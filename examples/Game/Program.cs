@@ -4,7 +4,7 @@ using Launcher;
 using UnityEngine;
 
 // The launcher: starts the game around the plug-in as host or as a joining player, runs frames in
-// real time and reads typed commands from standard input, one a line (they can be piped).
+// real time and reads typed commands from standard input, one a line (they can be piped), one a frame.
 var options = LaunchOptions.Parse(args);
 var world = GameWorld.Start(options);
 var commands = new Commands(world);
@@ -26,11 +26,9 @@ while (!commands.Quit)
     world.Frame((float)(now - last));
     last = now;
     commands.Tick();
-    while (Time.realtimeSinceStartupAsDouble >= commands.WaitUntil && !commands.Quit && lines.TryTake(out var line))
-    {
-        if (line == null) { commands.Run("quit"); break; }
-        commands.Run(line);
-    }
+    // One command a frame, as a player acts.
+    if (Time.realtimeSinceStartupAsDouble >= commands.WaitUntil && lines.TryTake(out var line))
+        commands.Run(line ?? "quit");
     Thread.Sleep(Math.Max(0, 16 - (int)((clock.Elapsed.TotalSeconds - now) * 1000)));
 }
 world.Quit();

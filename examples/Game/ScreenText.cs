@@ -8,12 +8,13 @@ namespace Launcher;
 
 /// <summary>
 /// The screen as text: every visible text of every canvas, top to bottom and left to right
-/// (texts on one row joined by " | "), then the game's tips and any of the game's own controls
+/// (texts on one row joined by " | "; a text on a bright, opaque background, such as a lit box or a
+/// stamped bingo square, in brackets), then the game's tips and any of the game's own controls
 /// that are paused.
 /// </summary>
 public static class ScreenText
 {
-    private static readonly Regex Tags = new("<[^>]*>");
+    private static readonly Regex Tags = new("<[/a-zA-Z#][^<>]*>");
 
     public static string Render()
     {
@@ -57,6 +58,9 @@ public static class ScreenText
         if (text != null && text.enabled && text.color.a > 0.01f)
         {
             string plain = Tags.Replace(text.text, "").Trim();
+            var bg = t.parent?.gameObject.GetComponent<UnityEngine.UI.Image>();
+            if (plain.Length > 0 && bg != null && bg.enabled && bg.color.a >= 0.8f && Math.Max(bg.color.r, Math.Max(bg.color.g, bg.color.b)) >= 0.8f)
+                plain = "[" + plain + "]";
             if (plain.Length > 0 && t is RectTransform rt)
             {
                 var (x, y, _, h) = Bounds(rt);

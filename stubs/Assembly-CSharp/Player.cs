@@ -62,9 +62,11 @@ namespace GameNetcodeStuff
             if (isPlayerDead || !isPlayerControlled) return;
             health -= damageAmount;
             Console.WriteLine("[game] " + playerUsername + " was hit for " + damageAmount + " by player " + playerWhoHit);
-            __rpc_exec_stage = __RpcExecStage.Send;
-            if (health <= 0) KillPlayerClientRpc((int)playerClientId, true, hitDirection, (int)CauseOfDeath.Bludgeoning, 1, Vector3.zero);
+            // As in the game, the death comes back a moment after the hit (here: the host's next frame).
+            if (health <= 0) _deathBlow = hitDirection;
         }
+
+        private Vector3? _deathBlow;
 
         /// <summary>What this player holds: "jetpack", "shotgun" or nothing, on every machine.</summary>
         public void SetHeldItem(string kind)
@@ -100,6 +102,11 @@ namespace GameNetcodeStuff
         /// <summary>The owner's controls: E interacts, F uses the held item, the mouse looks (every frame).</summary>
         private void Update()
         {
+            if (_deathBlow is { } blow && IsServer)
+            {
+                _deathBlow = null;
+                if (!isPlayerDead) KillPlayerClientRpc((int)playerClientId, true, blow, (int)CauseOfDeath.Bludgeoning, 1, Vector3.zero);
+            }
             if (!IsOwner || (!isPlayerControlled && !isPlayerDead)) return;
             PlayerLookInput();
             var kb = UnityEngine.InputSystem.Keyboard.current;

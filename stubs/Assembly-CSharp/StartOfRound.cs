@@ -53,15 +53,16 @@ public class StartOfRound : NetworkBehaviour
 
     // -- the player table (host-authoritative) ---------------------------------------------
 
-    /// <summary>Host: a client connected; it takes the first free seat.</summary>
+    /// <summary>Host: a client connected; it takes the first free seat (a disconnected player's too).</summary>
     public void OnClientConnect(ulong clientId)
     {
         if (!IsServer) return;
         foreach (var p in allPlayerScripts)
             if (p.isPlayerControlled && p.actualClientId == clientId) return;
-        var seat = Array.Find(allPlayerScripts, p => !p.isPlayerControlled && !p.isPlayerDead);
+        var seat = Array.Find(allPlayerScripts, p => p.disconnectedMidGame || (!p.isPlayerControlled && !p.isPlayerDead));
         if (seat == null) return;
         seat.actualClientId = clientId;
+        seat.isPlayerDead = false;
         seat.OwnerClientId = clientId;
         seat.isPlayerControlled = true;
         seat.disconnectedMidGame = false;
@@ -157,6 +158,9 @@ public class StartOfRound : NetworkBehaviour
         if (currentLevel == null) SetLevel("", "");
         foreach (var go in _levelObjects) Destroy(go);
         _levelObjects.Clear();
+        // The last moon's enemies are gone too.
+        RoundManager.Instance?.SpawnedEnemies.ForEach(e => Destroy(e.gameObject));
+        RoundManager.Instance?.SpawnedEnemies.Clear();
         foreach (var s in gameStats.allPlayerStats) s.profitable = 0;
         shipIsLeaving = allPlayersDead = false;
         _levelObjects.AddRange(Levels.Populate(currentLevel!));
