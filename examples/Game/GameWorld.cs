@@ -56,6 +56,7 @@ public sealed class GameWorld
     public NetworkManager Net { get; private set; } = null!;
     public StartOfRound Round { get; private set; } = null!;
     public Terminal Terminal { get; private set; } = null!;
+    public BaseUnityPlugin Plugin { get; private set; } = null!;
     public PlayerControllerB? Local => GameNetworkManager.Instance?.localPlayerController;
 
     private GameWorld(LaunchOptions options) { Options = options; }
@@ -82,7 +83,7 @@ public sealed class GameWorld
         }
         if (o.EnhancedSpectator) Loaded("EnhancedSpectator", "EnhancedSpectator", "1.0.5");
 
-        Chainloader.LoadPlugin(typeof(AfterlifeArcade.Plugin), "AfterlifeArcade.dll");
+        w.Plugin = Chainloader.LoadPlugin(typeof(AfterlifeArcade.Plugin), "AfterlifeArcade.dll")!;
 
         w.Net = new GameObject("NetworkManager").AddComponent<NetworkManager>();
         new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
