@@ -9,7 +9,7 @@ namespace Launcher;
 /// <summary>The typed commands: one line each, as a player (or the host) would act in the game.</summary>
 public sealed class Commands
 {
-    public const string Help = @"players | screen | wait <ms> | quit
+    public const string Help = @"players | screen | wait <ms> | quit | reload (the plug-in's .cfg is read again)
 you:   die [cause] [coroner tag] | hit <slot> [damage] | spectate <slot> | grab <jetpack|shotgun|none>
        inside [on|off] | pause | terminal <words>
 input: key <key> | hold <key> <ms> | pad <control> [ms] | stick <x> <y> [ms]
@@ -62,6 +62,12 @@ host:  land [moon] [weather] | leave [scrap] [bodies] | revive | gameover | fire
             case "wait": WaitUntil = Time.realtimeSinceStartupAsDouble + Int(a, 1) / 1000.0; return;
             case "screen": Console.Write(ScreenText.Render()); return;
             case "players": Players(); return;
+            case "reload":
+                // As a config manager does in game: the edited file's values reach the bound entries.
+                var config = BepInEx.Bootstrap.Chainloader.PluginInfos["dev.valronex.AfterlifeArcade"].Instance!.Config;
+                config.Reload();
+                Console.WriteLine("[game] settings read again from " + config.ConfigFilePath);
+                return;
 
             case "die":
                 var cause = a.Length > 1 ? Enum.Parse<CauseOfDeath>(a[1], true) : CauseOfDeath.Unknown;

@@ -9,8 +9,8 @@ namespace Launcher;
 /// <summary>
 /// The screen as text: every visible text of every canvas, top to bottom and left to right
 /// (texts on one row joined by " | "; a text on a bright, opaque background, such as a lit box or a
-/// stamped bingo square, in brackets), then the game's tips and any of the game's own controls
-/// that are paused.
+/// stamped bingo square, in brackets) and the opacity of its large images, then the game's tips
+/// and any of the game's own controls that are paused.
 /// </summary>
 public static class ScreenText
 {
@@ -36,6 +36,16 @@ public static class ScreenText
                 while (i + 1 < items.Count && Math.Abs(items[i + 1].Top - items[i].Top) <= 4f) row.Add(items[++i].Text);
                 sb.Append(string.Join(" | ", row).Replace("\n", "\n    ")).Append('\n');
             }
+            // Images as large as half the canvas or more, with their opacity (the panel and its dimming).
+            var backdrop = new List<string>();
+            var (_, _, cw, ch) = Bounds((RectTransform)root.transform);
+            foreach (var img in root.GetComponentsInChildren<UnityEngine.UI.Image>(false))
+            {
+                var (_, _, w, h) = Bounds(img.rectTransform);
+                if (img.enabled && img.color.a > 0.01f && w >= cw / 2 && h >= ch / 2)
+                    backdrop.Add(img.gameObject.name + " " + img.color.a.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture));
+            }
+            if (backdrop.Count > 0) sb.Append("[backdrop opacity: ").Append(string.Join(", ", backdrop)).Append("]\n");
         }
         var hud = HUDManager.Instance;
         if (hud != null)
