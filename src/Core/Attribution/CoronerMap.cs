@@ -64,7 +64,7 @@ namespace AfterlifeArcade.Core.Attribution
             // Null or empty yields null without scanning.
             if (string.IsNullOrEmpty(key)) return null;
             // The list is scanned in order and the first contained keyword decides, ignoring case.
-            // A key holding both "Player" and "Fall" maps to HumanPlayer, because "Player" comes
+            // A key holding both "Player" and "Fall" maps to Teamkill, because "Player" comes
             // first. Any new keyword that contains an existing one must go before it, or it will
             // never match.
             foreach (var (kw, tag) in Keywords)
