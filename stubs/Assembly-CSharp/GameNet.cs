@@ -22,11 +22,6 @@ public static class GameNet
         Ids[nb] = id;
     }
 
-    public static void Unregister(NetworkBehaviour nb)
-    {
-        if (Ids.Remove(nb, out var id) && Objects.TryGetValue(id, out var o) && ReferenceEquals(o, nb)) Objects.Remove(id);
-    }
-
     /// <summary>Hooks the message handlers into a started NetworkManager (once per manager).</summary>
     public static void Wire(NetworkManager nm)
     {
@@ -72,14 +67,6 @@ public static class GameNet
         var data = Encode(nb, method, args, false);
         if (net.IsServer) net.CustomMessagingManager.SendNamedMessageToAll(ToClients, data);
         else net.CustomMessagingManager.SendNamedMessage(ToAll, 0, data);
-    }
-
-    /// <summary>Runs a plain method on the host only (a client asks the host).</summary>
-    public static void OnHost(NetworkBehaviour nb, string method, params object[] args)
-    {
-        var net = Net;
-        if (net == null || net.IsServer) RunAt(nb, method, args, nb.__rpc_exec_stage);
-        else net.CustomMessagingManager.SendNamedMessage(ToServer, 0, Encode(nb, method, args, false));
     }
 
     public static void SendPlayers(byte[] table) => Net?.CustomMessagingManager.SendNamedMessageToAll(Players, table);

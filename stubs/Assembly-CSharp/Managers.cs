@@ -51,7 +51,6 @@ public class RoundManager : NetworkBehaviour
     public static RoundManager? Instance { get; private set; }
     public List<EnemyAI> SpawnedEnemies = new();
     public bool powerOffPermanently;
-    public bool powerOn = true;
 
     private void Awake()
     {
@@ -67,7 +66,6 @@ public class RoundManager : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SwitchPower(bool on)
     {
-        powerOn = on;
         Console.WriteLine("[game] facility power " + (on ? "on" : "off"));
     }
 

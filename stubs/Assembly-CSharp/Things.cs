@@ -33,25 +33,19 @@ public class LungProp : GrabbableObject
 
 public class Landmine : NetworkBehaviour
 {
-    public bool hasExploded;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetOffMineAnimation()
     {
-        hasExploded = true;
         Console.WriteLine("[game] a landmine goes off at " + transform.position);
     }
 }
 
 public class Turret : NetworkBehaviour
 {
-    public bool berserk;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void EnterBerserkModeClientRpc()
     {
         if (!GameNet.ClientRpc(this, nameof(EnterBerserkModeClientRpc))) return;
-        berserk = true;
         Console.WriteLine("[game] a turret goes berserk");
     }
 }

@@ -49,9 +49,6 @@ namespace LethalNetworkAPI
             foreach (var id in clientIds) nm.CustomMessagingManager.SendNamedMessage(_toClients, id, bytes);
         }
 
-        /// <summary>Server only: to every connected client.</summary>
-        public void SendClients(TData data) => Server().CustomMessagingManager.SendNamedMessageToAll(_toClients, Encode(data));
-
         private void Register(NetworkManager nm)
         {
             nm.CustomMessagingManager.RegisterNamedMessageHandler(_toServer, (sender, bytes) => OnServerReceived?.Invoke(Decode(bytes), sender));

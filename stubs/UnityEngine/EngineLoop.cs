@@ -74,7 +74,6 @@ namespace UnityEngine
     {
         private static double _now;
 
-        public static int frameCount { get; private set; }
         public static float realtimeSinceStartup => (float)_now;
         public static double realtimeSinceStartupAsDouble => _now;
         public static float deltaTime { get; private set; }
@@ -82,7 +81,6 @@ namespace UnityEngine
 
         internal static void Advance(float dt)
         {
-            frameCount++;
             deltaTime = dt;
             _now += dt;
         }

@@ -105,10 +105,10 @@ namespace UnityEngine.InputSystem
             dpad.Build();
             buttonSouth = Add<ButtonControl>("buttonSouth", "A", "PrimaryAction");
             buttonNorth = Add<ButtonControl>("buttonNorth", "Y");
-            buttonEast = Add<ButtonControl>("buttonEast", "B", "Back");
-            buttonWest = Add<ButtonControl>("buttonWest", "X");
+            Add<ButtonControl>("buttonEast", "B", "Back");
+            Add<ButtonControl>("buttonWest", "X");
             selectButton = Add<ButtonControl>("select", "Select");
-            startButton = Add<ButtonControl>("start", "Start");
+            Add<ButtonControl>("start", "Start");
             leftStickButton = Add<ButtonControl>("leftStickPress", "Left Stick Press");
             rightStickButton = Add<ButtonControl>("rightStickPress", "Right Stick Press");
         }
@@ -119,10 +119,7 @@ namespace UnityEngine.InputSystem
         public DpadControl dpad { get; }
         public ButtonControl buttonSouth { get; }
         public ButtonControl buttonNorth { get; }
-        public ButtonControl buttonEast { get; }
-        public ButtonControl buttonWest { get; }
         public ButtonControl selectButton { get; }
-        public ButtonControl startButton { get; }
         public ButtonControl leftStickButton { get; }
         public ButtonControl rightStickButton { get; }
     }

@@ -6,7 +6,7 @@ namespace UnityEngine
 {
     public enum HideFlags { None = 0, DontSave = 52, HideAndDontSave = 61 }
 
-    public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
+    public enum FindObjectsSortMode { None = 0 }
 
     public class Object
     {
@@ -54,7 +54,6 @@ namespace UnityEngine
                 if (go.activeInHierarchy)
                     foreach (var c in go.Components)
                         if (c is T t) found.Add(t);
-            if (sortMode == FindObjectsSortMode.InstanceID) found.Sort((a, b) => a.GetInstanceID().CompareTo(b.GetInstanceID()));
             return found.ToArray();
         }
 

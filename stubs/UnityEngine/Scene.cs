@@ -43,7 +43,6 @@ namespace UnityEngine
 
         public Shader shader { get; set; }
         public void SetInt(string name, int value) => _ints[name] = value;
-        public int GetInt(string name) => _ints.TryGetValue(name, out var v) ? v : 0;
     }
 
     public class Texture2D : Object
