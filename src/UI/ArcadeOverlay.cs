@@ -724,8 +724,9 @@ namespace AfterlifeArcade.UI
 
         private string CompactInfo(ArcadeClient c, RenderState s)
         {
-            // Rejection, a host without the arcade and a pending join use the full lobby text.
-            if (c.Rejected || !c.HostHasMod || c.Roster == null || !c.IsListed)
+            // Rejection, a host without the arcade, a pending join and a host with every game off
+            // use the full lobby text.
+            if (c.Rejected || !c.HostHasMod || c.Roster == null || !c.IsListed || c.Roster.EnabledGamesMask == 0)
                 return LobbyText(c, s);
 
             RosterMsg roster = c.Roster;

@@ -97,6 +97,26 @@ public sealed class ControlsAndSettingsTests(GameFixture game) : IDisposable
         }
     }
 
+    [Fact]
+    public void EveryGameOffShowsTheNoticeInTheLobbyCard()
+    {
+        var games = new[] { cfg.EnableTileFall, cfg.EnableQteDuel, cfg.EnableDodge, cfg.EnableGhostTag,
+            cfg.EnableMemory, cfg.EnableMonsterQuiz, cfg.EnableCreatureCount };
+        foreach (var g in games) g.Value = false;
+        try
+        {
+            Restart();
+            Die();
+            Assert.Contains("The host has turned all arcade games off.", game.Screen);
+        }
+        finally
+        {
+            game.Do("revive", 0.5);
+            foreach (var g in games) g.Value = true;
+            Restart();
+        }
+    }
+
     /// <summary>General.Enabled is read every frame: off ends the session, on starts a new one.</summary>
     private void Restart()
     {
