@@ -187,9 +187,7 @@ namespace AfterlifeArcade.Events
                 Core.OnEvent(GameEventKind.MineExploded, -1, Now);
         }
 
-        internal void Once(GameEventKind kind) => Once(kind, 0);
-
-        internal void Once(GameEventKind kind, long id, int subject = -1)
+        internal void Once(GameEventKind kind, long id = 0, int subject = -1)
         {
             if (!Active) return;
             if (Core.Log.Once(Key(kind, id))) Core.OnEvent(kind, subject, Now);

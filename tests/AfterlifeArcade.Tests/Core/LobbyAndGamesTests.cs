@@ -72,10 +72,12 @@ public class LobbyAndGamesTests
         AssertResult(net, winner: firstIt == 1 ? 2UL : 1UL, loser: firstIt);
     }
 
-    [Fact]
-    public void Memory_WrongArrowIsOut()
+    [Theory]
+    [InlineData(GameId.Memory)]
+    [InlineData(GameId.CreatureCount)]
+    public void MemoryAndCreatureCount_AWrongAnswerIsOut(GameId game)
     {
-        var net = PlayMatch(GameId.Memory, (c, now) => Answer(c, now, true), (c, now) => Answer(c, now, false));
+        var net = PlayMatch(game, (c, now) => Answer(c, now, true), (c, now) => Answer(c, now, false));
         AssertResult(net, winner: 1, loser: 2);
         Assert.Equal(new[] { true, false }, net[1].Match!.Round!.Alive); // out after the first round
     }
@@ -86,14 +88,6 @@ public class LobbyAndGamesTests
         var net = PlayMatch(GameId.MonsterQuiz, (c, now) => Answer(c, now, true), (c, now) => Answer(c, now, false));
         AssertResult(net, winner: 1, loser: 2);
         Assert.Equal(new QuizRules().MaxRounds, net[1].Match!.Round!.LastResult!.Round + 1);
-    }
-
-    [Fact]
-    public void CreatureCount_WrongCountIsOut()
-    {
-        var net = PlayMatch(GameId.CreatureCount, (c, now) => Answer(c, now, true), (c, now) => Answer(c, now, false));
-        AssertResult(net, winner: 1, loser: 2);
-        Assert.Equal(new[] { true, false }, net[1].Match!.Round!.Alive); // out after the first round
     }
 
     [Fact]
