@@ -46,8 +46,9 @@ internal sealed class VrInput : IArcadeInput {
 
     public bool UsingGamepad { get { return !_vrLast && _inner != null && _inner.UsingGamepad; } }
 
-    // The held stick click is always there as the toggle.
-    public bool PadToggleBound { get { return true; } }
+    // The held stick click is the toggle once the VR actions are built; until then, or after
+    // they failed, the inner input's pad toggle is the only one.
+    public bool PadToggleBound { get { return _toggle != null || (_inner != null && _inner.PadToggleBound); } }
 
     public string ToggleLabel { get {
         if (!_vrLast) return _inner?.ToggleLabel ?? "M";

@@ -206,6 +206,8 @@ namespace AfterlifeArcade.UI
             ArcadeOverlay.SetText(_big, string.Empty);
             // Max keeps the header from reading "round 0" before the first round starts.
             ArcadeOverlay.SetText(_header, "Solo practice   round " + Mathf.Max(1, p.Round + 1) + "/" + p.TotalRounds);
+            // The duel's header was written over, so a match watched after practice rebuilds it.
+            _hMatch = null;
 
             _sb.Clear();
             for (int i = 0; i < p.Results.Count; i++)

@@ -276,6 +276,8 @@ namespace AfterlifeArcade.UI
                 if (r.Entered.Count > 0 && !r.Sent) lit = RoundClientRound.OptionOf(r.Entered[r.Entered.Count - 1]);
                 if (!playing) status = "Watching the others repeat " + seq.Length + " arrows";
                 else if (r.Mistake) status = "<color=#" + ArcadeTheme.Hex(ArcadeTheme.Bad) + ">Wrong arrow!</color>";
+                // The window closed before every arrow was in: sent, but not perfect.
+                else if (r.Sent && r.Entered.Count < seq.Length) status = "<color=#" + ArcadeTheme.Hex(ArcadeTheme.Bad) + ">Time's up!</color> Waiting for the others";
                 else if (r.Sent) status = "<color=#" + ArcadeTheme.Hex(ArcadeTheme.Good) + ">Perfect!</color> Waiting for the others";
                 else status = "Your turn: " + r.Entered.Count + " / " + seq.Length;
             }
@@ -411,8 +413,9 @@ namespace AfterlifeArcade.UI
         /// Compared by reference against the last round, result and header source rendered.
         /// </summary>
         private object? _built, _resultFor, _headerFor;
-        // The roster the header text was built from, so a replaced name list rebuilds the header too.
-        private object? _headerRoster;
+        // The roster and round the header text was built from, so a replaced name list or a new
+        // round rebuilds the header too.
+        private object? _headerRoster, _headerRound;
         private int _lastCounter;
         private int _lastEntered, _lastCountdown = -1, _shownStep = -1;
         private float _bump;
@@ -434,10 +437,12 @@ namespace AfterlifeArcade.UI
         private void Header(ArcadeClient c, ClientMatch m, RoundClientView v)
         {
             // The header is rebuilt only when the latest result (or the match, before any result
-            // exists) or the roster object changes.
-            if (ReferenceEquals(_headerFor, v.LastResult ?? (object)m) && ReferenceEquals(_headerRoster, c.Roster)) return;
+            // exists), the current round or the roster object changes.
+            if (ReferenceEquals(_headerFor, v.LastResult ?? (object)m) && ReferenceEquals(_headerRoster, c.Roster)
+                && ReferenceEquals(_headerRound, v.Current)) return;
             _headerFor = v.LastResult ?? (object)m;
             _headerRoster = c.Roster;
+            _headerRound = v.Current;
 
             var sb = _sb;
             sb.Clear();

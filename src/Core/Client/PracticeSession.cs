@@ -30,7 +30,10 @@ public sealed class PracticeSession
 
     public QteConfig Config { get; }
 
-    /// <summary>The prompt on screen, or null between rounds.</summary>
+    /// <summary>
+    /// The prompt on screen, or null before the first round. A resolved round stays until the
+    /// next one is scheduled, so the view can show its answer in the gap.
+    /// </summary>
     public QteClientRound? Current { get; private set; }
 
     /// <summary>The round just finished, for feedback.</summary>

@@ -143,6 +143,7 @@ namespace AfterlifeArcade.Core.Host
                     OnJoin(sender, j.OptedIn, nowMs);
                     break;
                 case LeaveMsg:
+                    _ineligibleSince.Remove(sender);
                     _lobby.Leave(sender, nowMs, _lobbyEvents);
                     ProcessLobbyEvents(nowMs);
                     break;
@@ -227,6 +228,7 @@ namespace AfterlifeArcade.Core.Host
         {
             _known.Remove(id);
             _rejected.Remove(id);
+            _ineligibleSince.Remove(id);
             _lobby.Leave(id, nowMs, _lobbyEvents);
             ProcessLobbyEvents(nowMs);
             FlushRoster();

@@ -24,7 +24,7 @@ public sealed class CareerMsg : Message
         foreach (CareerLine line in Lines)
         {
             w.Byte(line.Slot);
-            w.String(line.Name, MaxRows);
+            w.String(line.Name, 48);
             w.UShort(line.Rounds);
             w.UShort(line.Survived);
             w.UShort(line.Deaths);

@@ -271,8 +271,8 @@ namespace AfterlifeArcade.Core.Side
                 Dropped++; // A late resend of an older world (not the release).
                 return;
             }
-            // A different round id wipes card, feed, wins, settlements and pending bets before the
-            // new book is stored.
+            // A different round id wipes book, card, feed, wins, settlements and pending bets before
+            // the new book is stored.
             if (book.RoundId != RoundId) { ResetRound(book.RoundId); }
             Book = book;
             // What the host now says about our pending bets: it was taken, or not.
@@ -385,6 +385,7 @@ namespace AfterlifeArcade.Core.Side
         private void ResetRound(byte roundId)
         {
             RoundId = roundId;
+            Book = null;
             Card = null;
             LastSeq = 0;
             MyDeath = null;

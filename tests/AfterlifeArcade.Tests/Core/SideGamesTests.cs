@@ -4,6 +4,7 @@ using AfterlifeArcade.Core.Bets;
 using AfterlifeArcade.Core.Bingo;
 using AfterlifeArcade.Core.Economy;
 using AfterlifeArcade.Core.Events;
+using AfterlifeArcade.Core.Net;
 using AfterlifeArcade.Core.Side;
 using Xunit;
 
@@ -64,6 +65,18 @@ public class SideGamesTests
         Assert.Equal(win.LineMask, net[1].Side.Card.Lines); // the client's own marks agree
         Assert.Equal(100 + win.Ecto, net[1].Side.MyBalance);
         Assert.Equal(25, win.Ecto);
+    }
+
+    [Fact]
+    public void Bingo_ACardForTheNextRoundBeforeItsBookLetsThatRoundsBooksIn()
+    {
+        var side = new SideClient(_ => { });
+        side.Receive(new BetBookMsg { RoundId = 1, Revision = 40 }, 0);
+        side.Receive(new BingoCardMsg { RoundId = 2, Size = 3, Squares = new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9 } }, 0);
+        Assert.Null(side.Book); // the old round's book went with the old round
+        side.Receive(new BetBookMsg { RoundId = 2, Revision = 3 }, 0);
+        Assert.Equal(2, side.Book!.RoundId);
+        Assert.NotNull(side.Card);
     }
 
     [Fact]

@@ -1,5 +1,10 @@
+using AfterlifeArcade.Core;
+using AfterlifeArcade.Core.Host;
 using AfterlifeArcade.Core.Qte;
 using AfterlifeArcade.Session;
+using AfterlifeArcade.Tests.Core;
+using AfterlifeArcade.UI;
+using Lc.Common;
 using Xunit;
 
 namespace AfterlifeArcade.Tests.Plugin;
@@ -79,6 +84,31 @@ public sealed class OverlayAndPracticeTests(GameFixture game) : IDisposable
         Assert.Contains("PracticeBestReactionMs = " + practice.BestMs,
             File.ReadAllText(Path.Combine(game.ConfigDir, "dev.valronex.AfterlifeArcade.cfg")));
         Assert.Contains("Personal best: " + practice.BestMs + " ms", game.Screen);
+    }
+
+    [Fact]
+    public void MemorysViewNumbersTheRoundInPlayAndTellsAMissedWindow()
+    {
+        var cfg = new HostConfig();
+        cfg.Lobby.EnabledGames = new List<GameId> { GameId.Memory };
+        var net = new InMemoryArcade(cfg);
+        net.Lobby(1, 2);
+        var canvas = UiFactory.Canvas("RoundGameTest", 0);
+        try
+        {
+            var view = new RoundGameView(UiFactory.Rect(canvas.transform, "GameArea"));
+            view.SetActive(true);
+            void Render() => view.Render(new RenderState { Client = net[1], ServerMs = net.Now, LocalMs = net.Now }, null!);
+            Render(); // the countdown, before the first round
+            Assert.Contains("Memory Sequence   round 0", game.Screen);
+            // A frame each, as the overlay renders, until the first round is in play.
+            Assert.True(net.RunUntil(() => { Render(); return net[1].Match!.Round!.Current != null; }, 10_000));
+            Assert.Contains("Memory Sequence   round 1/14", game.Screen);
+            // No arrow entered before the window closes.
+            Assert.True(net.RunUntil(() => { Render(); return net[1].Match!.Round!.Current!.Sent; }, 20_000));
+            Assert.Contains("Time's up! Waiting for the others", game.Screen);
+        }
+        finally { UiFactory.Destroy(canvas); }
     }
 
     [Theory]
