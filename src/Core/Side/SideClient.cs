@@ -154,8 +154,7 @@ namespace AfterlifeArcade.Core.Side
         /// <summary>Back to "no book": call when leaving a round.</summary>
         public void Reset()
         {
-            // Book goes first so that after ResetRound(0) nothing reads as available.
-            Book = null;
+            // ResetRound(0) drops the book too, so nothing reads as available.
             ResetRound(0);
             _lastRequestMs = long.MinValue;
             // Toasts and haunt FX outlive a round change in ResetRound; only leaving clears them.
