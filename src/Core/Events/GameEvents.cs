@@ -1,133 +1,93 @@
-using System;
-using System.Collections.Generic;
 using AfterlifeArcade.Core.Attribution;
 
-namespace AfterlifeArcade.Core.Events
+namespace AfterlifeArcade.Core.Events;
+
+/// <summary>
+/// Packing rules for <see cref="GameEventMsg"/>: two bytes on the wire and
+/// everything a client needs to know about a broadcast lives here so it can
+/// be tested as plain data.
+/// </summary>
+public static class GameEvents
 {
-    /// <summary>
-    /// One logged event. Deaths carry (victim, killer tag, approx); the other kinds
-    /// use subject and flags in their own meaning.
-    /// </summary>
-    public readonly struct GameEventRow
-    {
-        public GameEventRow(ushort seq, GameEventKind kind, byte subject, byte flags)
-        {
-            Seq = seq;
-            Kind = kind;
-            Subject = subject;
-            Flags = flags;
-        }
+    /// <summary>The sentinel for "nobody".</summary>
+    public const byte NoSubject = 255;
 
-        public ushort Seq { get; }
-        public GameEventKind Kind { get; }
-        /// <summary>Slot of the victim, or the other/actor slot for context kinds.</summary>
-        public byte Subject { get; }
-        public byte Flags { get; }
+    /// <summary>Six bits of killer tag in <see cref="GameEventRow.Data"/> on death events.</summary>
+    public const byte KillerMask = 0b0011_1111;
 
-        /// <summary>
-        /// The low six bits hold the killer tag and bit 7 the approx mark. Example: flags 0x85
-        /// gives tag 5, approx.
-        /// </summary>
-        public KillerTag Killer => (KillerTag)(Flags & 63);
-        public bool Approx => (Flags & 128) != 0;
-        /// <summary>
-        /// Slot 255 means the row has no subject.
-        /// </summary>
-        public bool HasSubject => Subject != 255;
-        public override string ToString() => $"#{Seq} {Kind}{(HasSubject ? $" p{Subject}" : "")}{(Kind == GameEventKind.Death ? $" {Killer}{(Approx ? "~" : "")}" : "")}";
-    }
+    /// <summary>Set when a credited death's opening hit was a GUESS rather than a known one.</summary>
+    public const byte ApproxFlag = 0b1000_0000;
 
     /// <summary>
-    /// The host's per-round event log. Events are appended in order so clients can
-    /// build their mirrors incrementally. Deaths close together add a double-kill row;
-    /// the third death of the round adds a three-deaths row.
+    /// Only the low six bits of the tag survive, and the top bit marks a guessed opening hit.
+    /// Example: tag 5 with approx gives 0b1000_0101, which is 133. Bit 6 is never set here.
     /// </summary>
-    public sealed class EventLog
+    public static byte DeathFlags(KillerTag tag, bool approx)
+        => (byte)(((byte)tag & KillerMask) | (approx ? ApproxFlag : 0));
+
+    /// <summary>
+    /// Whether a kind value arrived as known. Unknown values are carried through
+    /// for forward compatibility, so an old client stays on speaking terms with
+    /// a newer host.
+    /// </summary>
+    public static bool IsKnown(GameEventKind k) => k switch
     {
-        /// <summary>
-        /// Add refuses rows past this cap, so Seq never goes beyond 4000 and fits a ushort.
-        /// </summary>
-        public const int MaxRows = 4000;
-        /// <summary>Deaths at most this far apart belong to one double-kill cluster.</summary>
-        public const int DoubleKillWindowMs = 3000;
+        GameEventKind.Death or
+        GameEventKind.DoubleKill or GameEventKind.ThreeDeaths or GameEventKind.AllDead or
+        GameEventKind.MineExploded or GameEventKind.TurretBerserk or
+        GameEventKind.ApparatusPulled or GameEventKind.LightsOut or
+        GameEventKind.ShipTeleport or GameEventKind.InverseTeleport or
+        GameEventKind.CruiserDestroyed or GameEventKind.MonsterKilled or
+        GameEventKind.FireExitUsed or GameEventKind.LightningStrike or
+        GameEventKind.MeteorShower or GameEventKind.ShipLeavesEarly or GameEventKind.ShipLeavesMidnight or
+        GameEventKind.HaulReached or GameEventKind.NoBodiesRecovered or
+        GameEventKind.ItemSoldHigh or GameEventKind.BigSale or GameEventKind.ManyItemsSold or GameEventKind.QuotaMet or
+        GameEventKind.CompanyAttack => true,
+        _ => false,
+    };
 
-        private readonly List<GameEventRow> _rows = new();
-        private readonly HashSet<long> _once = new();
-        /// <summary>
-        /// long.MinValue marks "no death yet this round".
-        /// </summary>
-        private long _lastDeathMs = long.MinValue;
-        private bool _doubleKillInCluster;
-
-        public byte RoundId { get; private set; }
-        public IReadOnlyList<GameEventRow> Rows => _rows;
-        public ushort LastSeq => _rows.Count == 0 ? (ushort)0 : _rows[_rows.Count - 1].Seq;
-        public int Deaths { get; private set; }
-        public bool Full => _rows.Count >= MaxRows;
-
-        public void Reset(byte roundId)
+    /// <summary>
+    /// What a broadcast says, for a caller who knows how to name its subject.
+    /// It takes a delegate rather than a roster so this stays pure.
+    /// </summary>
+    public static string Describe(GameEventRow e, System.Func<int, string> nameOf)
+    {
+        // Without a subject the name is empty, so nameOf is never asked about NoSubject.
+        var who = e.HasSubject ? nameOf(e.Subject) : "";
+        switch (e.Kind)
         {
-            // Everything is cleared, including the Once keys, so sequence numbers restart at 1 for
-            // the new round.
-            RoundId = roundId;
-            _rows.Clear();
-            _once.Clear();
-            Deaths = 0;
-            _lastDeathMs = long.MinValue;
-            _doubleKillInCluster = false;
-        }
-
-        /// <summary>Edge dedupe: true only the first time a key is seen.</summary>
-        public bool Once(long key) => _once.Add(key);
-
-        /// <summary>
-        /// Host-authoritative append. Deaths go through the coalescing path; everything
-        /// else writes its kind directly with subject/flags meaning the kind's own.
-        /// </summary>
-        public void Append(GameEventKind kind, byte subject, byte flags, long nowMs, List<GameEventRow> added)
-        {
-            if (kind == GameEventKind.Death)
-            {
-                // Unpacked with the same bit layout as GameEventRow.Killer and Approx.
-                AppendDeath(subject, (KillerTag)(flags & 63), (flags & 128) != 0, nowMs, added);
-                return;
-            }
-            Add(kind, subject, flags, added);
-        }
-
-        /// <summary>Death plus any double-kill or three-deaths rows it completes, in causal order.</summary>
-        public void AppendDeath(byte slot, KillerTag tag, bool approx, long nowMs, List<GameEventRow> added)
-        {
-            // When the log is full, the death is not counted and adds no cluster rows.
-            if (!Add(GameEventKind.Death, slot, GameEvents.DeathFlags(tag, approx), added)) return;
-            Deaths++;
-            // Closeness is measured from the previous death, so a chain stays one cluster with a
-            // single double-kill row. Example: deaths at 0, 2500 and 5000 give one row.
-            if (_lastDeathMs != long.MinValue && nowMs - _lastDeathMs <= DoubleKillWindowMs) { if (!_doubleKillInCluster) { _doubleKillInCluster = true; Add(GameEventKind.DoubleKill, slot, 0, added); } }
-            else _doubleKillInCluster = false;
-            _lastDeathMs = nowMs;
-            // Fires only on the third death, with that victim as subject. Deaths refused by a full
-            // log never reach it.
-            if (Deaths == 3) Add(GameEventKind.ThreeDeaths, slot, 0, added);
-        }
-
-        /// <summary>The newest n rows.</summary>
-        public List<GameEventRow> Tail(int n)
-        {
-            int start = Math.Max(0, _rows.Count - n);
-            return _rows.GetRange(start, _rows.Count - start);
-        }
-
-        private bool Add(GameEventKind kind, byte subject, byte flags, List<GameEventRow> added)
-        {
-            if (Full) return false;
-            // Seq is one-based, so LastSeq 0 means an empty log.
-            var row = new GameEventRow((ushort)(_rows.Count + 1), kind, subject, flags);
-            _rows.Add(row);
-            // Each appended row is also reported to the caller so it can forward just the new
-            // rows.
-            added.Add(row);
-            return true;
+            case GameEventKind.Death:
+                // The killer comes out of the six-bit tag, and the suffix follows the flag bit
+                // packed by DeathFlags.
+                return $"{who}: {KillerTags.Name(e.Killer)}" + (e.Approx ? " (approx.)" : "");
+            case GameEventKind.DoubleKill: return "Double kill!";
+            case GameEventKind.ThreeDeaths: return "Third death of the round";
+            case GameEventKind.AllDead: return "Everyone is dead";
+            case GameEventKind.MineExploded: return "A mine went off";
+            case GameEventKind.TurretBerserk: return "A turret went berserk";
+            case GameEventKind.ApparatusPulled: return "The apparatus was pulled";
+            case GameEventKind.LightsOut: return "Lights out";
+            // Subjectless events get a line of their own, so an empty name never shows as
+            // "Teleporter: ".
+            case GameEventKind.ShipTeleport: return !e.HasSubject ? "Ship teleporter used" : $"Teleporter: {who}";
+            case GameEventKind.InverseTeleport: return !e.HasSubject ? "Inverse teleport" : $"Inverse teleport: {who}";
+            case GameEventKind.CruiserDestroyed: return "The Cruiser was destroyed";
+            case GameEventKind.MonsterKilled: return "A monster was killed";
+            case GameEventKind.FireExitUsed: return !e.HasSubject ? "Fire exit used" : $"{who} used a fire exit";
+            case GameEventKind.LightningStrike: return "Lightning strike";
+            case GameEventKind.MeteorShower: return "Meteor shower!";
+            case GameEventKind.ShipLeavesEarly: return "The crew voted to leave early";
+            case GameEventKind.ShipLeavesMidnight: return "The ship leaves at midnight";
+            case GameEventKind.HaulReached: return "Haul target reached";
+            case GameEventKind.NoBodiesRecovered: return "No bodies recovered";
+            case GameEventKind.ItemSoldHigh: return "An item sold for $100+";
+            case GameEventKind.BigSale: return "A $300+ sale";
+            case GameEventKind.ManyItemsSold: return "10+ items sold at once";
+            case GameEventKind.QuotaMet: return "Quota met";
+            case GameEventKind.CompanyAttack: return "The Company got hungry";
+            // Kinds that IsKnown rejects still render, as "?", rather than throwing, so a newer
+            // host's event cannot break an older client.
+            default: return "?";
         }
     }
 }
