@@ -45,7 +45,7 @@ public static class KillerResolver
         int anim = f.Animation;
         switch (f.Cause)
         {
-            // --- Tier-1: cause alone determines it ---
+            // --- Cause alone determines it ---
             case DeathCause.Abandoned:  return Exact(KillerTag.LeftBehind);
             case DeathCause.Kicking:    return Exact(KillerTag.Nutcracker);
             case DeathCause.Snipping:   return Exact(KillerTag.Barber);

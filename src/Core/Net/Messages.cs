@@ -6,7 +6,7 @@ using AfterlifeArcade.Core.TileFall;
 
 namespace AfterlifeArcade.Core.Net
 {
-    /// <summary>Host → all: the agreed start (paces/windows agreed, see spec §6).</summary>
+    /// <summary>Host → all: the agreed start (paces/windows agreed).</summary>
     public sealed class MatchStartMsg : Message
     {
         /// <summary>
@@ -191,7 +191,7 @@ namespace AfterlifeArcade.Core.Net
 
     /// <summary>Host → all. Two wires, one message: a full parlor board (toast = false, sent on entry,
     /// join, periodically and on change), or a short result toast (toast = true).
-    /// Entries are sorted and capped on the host (§7); the client draws what it is given.</summary>
+    /// Entries are sorted and capped on the host; the client draws what it is given.</summary>
     public sealed class ScoreboardMsg : Message
     {
         public override MsgKind Kind => MsgKind.Scoreboard;

@@ -6,7 +6,7 @@ using AfterlifeArcade.Core.Events;
 namespace AfterlifeArcade.Core.Net
 {
     /// <summary>Envelope framing: [magic][version][kind][body]. Everything a client sends is validated on
-    /// the host against what that sender is allowed to send and the state it is in (spec §4.6).</summary>
+    /// the host against what that sender is allowed to send and the state it is in.</summary>
     public static class Protocol
     {
         /// <summary>
@@ -46,7 +46,7 @@ namespace AfterlifeArcade.Core.Net
             remoteVersion = 0;
             // Anything shorter than the three header bytes cannot hold a packet.
             if (data == null || data.Length < 3) return DecodeResult.Malformed;
-            if (data.Length > MaxPacketBytes) return DecodeResult.Malformed;   // before any parsing (§15)
+            if (data.Length > MaxPacketBytes) return DecodeResult.Malformed;   // before any parsing
             if (data[0] != Magic) return DecodeResult.BadMagic;
             // This is set only once the magic matches, so it stays 0 for Malformed and BadMagic.
             remoteVersion = data[1];

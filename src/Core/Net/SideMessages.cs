@@ -51,7 +51,7 @@ namespace AfterlifeArcade.Core.Net
         }
     }
 
-    /// <summary>Host → one participant: their private card (spec §10) — their squares, their marks.</summary>
+    /// <summary>Host → one participant: their private card — their squares, their marks.</summary>
     public sealed class BingoCardMsg : Message
     {
         public override MsgKind Kind => MsgKind.BingoCard;
@@ -88,7 +88,7 @@ namespace AfterlifeArcade.Core.Net
         }
     }
 
-    /// <summary>Host → all: one game event (spec §11).</summary>
+    /// <summary>Host → all: one game event.</summary>
     public sealed class GameEventMsg : Message
     {
         public override MsgKind Kind => MsgKind.GameEvent;
@@ -120,7 +120,7 @@ namespace AfterlifeArcade.Core.Net
         }
     }
 
-    /// <summary>Host → all: a settled payout line (spec §12.4).</summary>
+    /// <summary>Host → all: a settled payout line.</summary>
     public sealed class BingoWinMsg : Message
     {
         public override MsgKind Kind => MsgKind.BingoWin;
@@ -153,7 +153,7 @@ namespace AfterlifeArcade.Core.Net
         }
     }
 
-    /// <summary>One market in the book, with its full pool table and who holds what (spec §12.3).</summary>
+    /// <summary>One market in the book, with its full pool table and who holds what.</summary>
     public sealed class BookMarket
     {
         public byte Id;
@@ -333,7 +333,7 @@ namespace AfterlifeArcade.Core.Net
         }
     }
 
-    /// <summary>Host → all: how each line settled (spec §12.6).</summary>
+    /// <summary>Host → all: how each line settled.</summary>
     public sealed class BetSettledMsg : Message
     {
         public const int MaxEntries = 64;
