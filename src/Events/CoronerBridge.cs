@@ -12,9 +12,9 @@ namespace AfterlifeArcade.Events
         private const string Feature = "Arcade.Coroner";
 
         private static bool _looked;
-        private static MethodInfo _get;
+        private static MethodInfo _getCauseOfDeath;
 
-        internal static bool Available { get { Ensure(); return _get != null; } }
+        internal static bool Available { get { Ensure(); return _getCauseOfDeath != null; } }
 
         /// <summary>
         /// Runs at most once. The type lookup only happens when a plugin key contains "coroner",
@@ -32,16 +32,16 @@ namespace AfterlifeArcade.Events
                     if (kv.Key.IndexOf("coroner", StringComparison.OrdinalIgnoreCase) >= 0) loaded = true;
                 }
                 if (!loaded) return;
-                _get = Lc.Common.ReflectionGuard.Method(
+                _getCauseOfDeath = Lc.Common.ReflectionGuard.Method(
                     Lc.Common.ReflectionGuard.FindType("Coroner.API", Feature, null),
                     "GetCauseOfDeath", new Type[] { typeof(PlayerControllerB) }, Feature);
-                if (_get != null)
+                if (_getCauseOfDeath != null)
                     Lc.Common.Log.Info("AfterlifeArcade: Coroner found, its cause of death overrides the bingo/recap guess");
             }
             catch (Exception e)
             {
                 Lc.Common.ReflectionGuard.Disable(Feature, "Coroner lookup threw: " + e.Message);
-                _get = null;
+                _getCauseOfDeath = null;
             }
         }
 
@@ -54,7 +54,7 @@ namespace AfterlifeArcade.Events
             if (!Available || !Lc.Common.ReflectionGuard.IsEnabled(Feature)) return null;
             return Lc.Common.ReflectionGuard.Run<KillerTag?>(Feature, () =>
             {
-                object cause = _get.Invoke(null, new object[] { player });
+                object cause = _getCauseOfDeath.Invoke(null, new object[] { player });
                 if (cause != null) return CoronerMap.TryMap(KeyOf(cause));
                 return null;
             }, null);

@@ -31,7 +31,7 @@ internal struct PressTracker
         DeviceChanged = false;
     }
 
-    internal void Note(InputDevice? device, bool held)
+    internal void Note(InputDevice? device, bool timed)
     {
         // A null device changes neither the gamepad flag nor the press time.
         if (device is null) return;
@@ -43,7 +43,7 @@ internal struct PressTracker
         }
         // Only the first timed press in a frame sets the time. Later presses in the same frame
         // keep it.
-        if (held && !PressLocalMs.HasValue)
+        if (timed && !PressLocalMs.HasValue)
         {
             var t = device.lastUpdateTime;
             if (t > 0d && !double.IsNaN(t) && !double.IsInfinity(t))

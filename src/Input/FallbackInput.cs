@@ -43,21 +43,21 @@ internal sealed class FallbackInput : IArcadeInput {
         Held = Dir.None; Pressed = Dir.None;
         var keyboard = UnityInput.Keyboard.current;
         if (keyboard != null) {
-            if (keyboard.mKey.wasPressedThisFrame) { TogglePressed = true; _press.Note(keyboard, held: false); }
+            if (keyboard.mKey.wasPressedThisFrame) { TogglePressed = true; _press.Note(keyboard, timed: false); }
             // Enter confirms as well as Space, though ActionLabel names only Space.
             if (keyboard.spaceKey.wasPressedThisFrame || keyboard.enterKey.wasPressedThisFrame) {
-                ActionPressed = true; _press.Note(keyboard, held: true); }
+                ActionPressed = true; _press.Note(keyboard, timed: true); }
             Read(keyboard, keyboard.wKey, Dir.Up);    Read(keyboard, keyboard.sKey, Dir.Down);
             Read(keyboard, keyboard.aKey, Dir.Left);  Read(keyboard, keyboard.dKey, Dir.Right);
         }
         var pad = UnityInput.Gamepad.current;
         if (pad != null) {
-            if (pad.buttonSouth.wasPressedThisFrame) { ActionPressed = true; _press.Note(pad, held: true); }
+            if (pad.buttonSouth.wasPressedThisFrame) { ActionPressed = true; _press.Note(pad, timed: true); }
             Read(pad, pad.dpad.up, Dir.Up);    Read(pad, pad.dpad.down, Dir.Down);
             Read(pad, pad.dpad.left, Dir.Left); Read(pad, pad.dpad.right, Dir.Right);
             // The None setting maps to a null button, so no pad toggle is read at all.
             var pt = PadToggleButton(pad, _cfg.PadToggle.Value);
-            if (pt != null && pt.wasPressedThisFrame) { TogglePressed = true; _press.Note(pad, held: false); }
+            if (pt != null && pt.wasPressedThisFrame) { TogglePressed = true; _press.Note(pad, timed: false); }
         }
 
         // Extra hats (a HOTAS throttle's, a joystick's) steer as well.
@@ -67,7 +67,7 @@ internal sealed class FallbackInput : IArcadeInput {
         if (Pressed == Dir.None && _extra.Pressed != Dir.None) {
             Pressed = _extra.Pressed;
             // The press is noted only when the hat's edge is the one that counts.
-            _press.Note(_extra.PressedDevice, held: true);
+            _press.Note(_extra.PressedDevice, timed: true);
         }
     }
 
@@ -100,6 +100,6 @@ internal sealed class FallbackInput : IArcadeInput {
     {
         // Since the first hit wins, call order sets priority: with W and S both held, Up wins.
         if (b.isPressed && Held == Dir.None) Held = d;
-        if (b.wasPressedThisFrame && Pressed == Dir.None) { Pressed = d; _press.Note(device, held: true); }
+        if (b.wasPressedThisFrame && Pressed == Dir.None) { Pressed = d; _press.Note(device, timed: true); }
     }
 }

@@ -13,13 +13,13 @@ namespace AfterlifeArcade.Input;
 /// own actions; the held/edge flags are tracked here.
 /// </summary>
 internal sealed class InputUtilsInput : IArcadeInput {
-    private readonly ArcadeInputActions _a;
+    private readonly ArcadeInputActions _actions;
     private PressTracker _press;
     private string _toggleLabel;
     private bool _padToggleBound;
     private readonly ExtraDirections _extra = new();
 
-    internal InputUtilsInput(ArcadeInputActions actions) { _a = actions; }
+    internal InputUtilsInput(ArcadeInputActions actions) { _actions = actions; }
 
     public bool TogglePressed { get; private set; }
     public Dir Held           { get; private set; }
@@ -40,17 +40,17 @@ internal sealed class InputUtilsInput : IArcadeInput {
     {
         _press.BeginFrame();
         // The toggle is noted with timed false and the action with timed true, passed to the
-        // tracker's held flag.
-        TogglePressed = WasPressed(_a.Toggle, timed: false);
-        ActionPressed = WasPressed(_a.Action, timed: true);
+        // tracker's timed flag.
+        TogglePressed = WasPressed(_actions.Toggle, timed: false);
+        ActionPressed = WasPressed(_actions.Action, timed: true);
         Held = Dir.None; Pressed = Dir.None;
-        Read(_a.Up, Dir.Up);     Read(_a.Down, Dir.Down);
-        Read(_a.Left, Dir.Left); Read(_a.Right, Dir.Right);
+        Read(_actions.Up, Dir.Up);     Read(_actions.Down, Dir.Down);
+        Read(_actions.Left, Dir.Left); Read(_actions.Right, Dir.Right);
 
         // Extra hats (a HOTAS throttle's, a joystick's) steer as well.
         _extra.Poll();
         if (Held == Dir.None) Held = _extra.Held;
-        if (Pressed == Dir.None && _extra.Pressed != Dir.None) { Pressed = _extra.Pressed; _press.Note(_extra.PressedDevice, held: true); }
+        if (Pressed == Dir.None && _extra.Pressed != Dir.None) { Pressed = _extra.Pressed; _press.Note(_extra.PressedDevice, timed: true); }
         // -100 puts the last refresh far more than two seconds back, so the next label read
         // rebuilds at once.
         if (_press.DeviceChanged) _labelsAt = -100f;    // a new device refreshes the labels
@@ -67,7 +67,7 @@ internal sealed class InputUtilsInput : IArcadeInput {
     {
         if (a == null) return;
         if (a.IsPressed() && Held == Dir.None) Held = d;
-        if (a.WasPressedThisFrame() && Pressed == Dir.None) { Pressed = d; _press.Note(a.activeControl?.device, held: true); }
+        if (a.WasPressedThisFrame() && Pressed == Dir.None) { Pressed = d; _press.Note(a.activeControl?.device, timed: true); }
     }
 
     // Labels come from our actions' own bindings for the device class in use, refreshed at most
@@ -84,24 +84,24 @@ internal sealed class InputUtilsInput : IArcadeInput {
         bool pad = UsingGamepad;
         // Whether a pad toggle is bound is worked out from the pad bindings even while a keyboard
         // is in use.
-        var padToggle = Display(_a.Toggle, pad: true);
+        var padToggle = Display(_actions.Toggle, pad: true);
         _padToggleBound = padToggle != null;
         _toggleLabel = pad ? padToggle : null;
         // On a pad the pad binding shows first; otherwise the key, then the pad binding, then "not
         // bound". With no binding at all on either side, the label reads "not bound".
-        _toggleLabel = _toggleLabel ?? Display(_a.Toggle, pad: false) ?? padToggle ?? "not bound";
-        _actionLabel = Display(_a.Action, pad) ?? (pad ? "A" : "Space");
+        _toggleLabel = _toggleLabel ?? Display(_actions.Toggle, pad: false) ?? padToggle ?? "not bound";
+        _actionLabel = Display(_actions.Action, pad) ?? (pad ? "A" : "Space");
         // "D-Pad" is shown only when all four directions still point at the d-pad paths. One
         // rebound direction switches to the per-direction label.
-        if (pad && IsDpad(_a.Up, "up") && IsDpad(_a.Left, "left") && IsDpad(_a.Down, "down") && IsDpad(_a.Right, "right")) {
+        if (pad && IsDpad(_actions.Up, "up") && IsDpad(_actions.Left, "left") && IsDpad(_actions.Down, "down") && IsDpad(_actions.Right, "right")) {
             _moveLabel = "D-Pad";
             return;
         }
         // Unbound directions show "-" on a pad and the default letter on a keyboard.
-        string u = Display(_a.Up, pad)    ?? (pad ? "-" : "W");
-        string l = Display(_a.Left, pad)  ?? (pad ? "-" : "A");
-        string d = Display(_a.Down, pad)  ?? (pad ? "-" : "S");
-        string r = Display(_a.Right, pad) ?? (pad ? "-" : "D");
+        string u = Display(_actions.Up, pad)    ?? (pad ? "-" : "W");
+        string l = Display(_actions.Left, pad)  ?? (pad ? "-" : "A");
+        string d = Display(_actions.Down, pad)  ?? (pad ? "-" : "S");
+        string r = Display(_actions.Right, pad) ?? (pad ? "-" : "D");
         // The order up, left, down, right gives "WASD" for the defaults. A label such as "Up
         // Arrow" forces "Up Arrow/Left Arrow/Down Arrow/Right Arrow".
         _moveLabel = u.Length == 1 && l.Length == 1 && d.Length == 1 && r.Length == 1 ? u + l + d + r

@@ -468,9 +468,9 @@ namespace AfterlifeArcade.UI
             if (!_miniVisible || side == null) { _mini.Hide(); return; }
             // The mini HUD leaves out the bingo part while the bingo screen is open, and the bets
             // part while the bets screen is open or bets are hidden.
-            bool hostedVisible = Visible && _screen == Screen.Bingo;
+            bool bingoVisible = Visible && _screen == Screen.Bingo;
             bool betsVisible = Visible && _screen == Screen.Bets;
-            _mini.Render(side, !hostedVisible,
+            _mini.Render(side, !bingoVisible,
                 !betsVisible && !_hideBets);
         }
 
@@ -1038,11 +1038,11 @@ namespace AfterlifeArcade.UI
                 }
             }
             _sb.Append("</size>\n<b>TODAY</b>\n<size=20>");
-            ScoreboardMsg sb = c.Scoreboard;
+            ScoreboardMsg scores = c.Scoreboard;
             int shown = 0;
-            if (sb != null)
+            if (scores != null)
             {
-                foreach (ScoreLine line in sb.Lines)
+                foreach (ScoreLine line in scores.Lines)
                 {
                     // At most six lines, counting only players who played today. The loop keeps
                     // scanning rather than breaking, which leaves the output unchanged.

@@ -56,18 +56,18 @@ namespace AfterlifeArcade.UI
 
         internal OverlayCommand Handle(IArcadeInput input, SideClient side)
         {
-            OverlayCommand local = _menu.Handle(input);
+            OverlayCommand cmd = _menu.Handle(input);
             // Any command other than a nav code goes straight back to the caller.
-            if (local.Kind != OverlayCommandKind.BetNav) return local;   // only Submit/Cancel
+            if (cmd.Kind != OverlayCommandKind.BetNav) return cmd;   // only Submit/Cancel
             int target = Target();
-            switch (local.Nav)
+            switch (cmd.Nav)
             {
                 case NavWhisper: _phrases = true; _menu.ResetSelection(); break;
                 case NavBack: _phrases = false; _menu.ResetSelection(); break;
                 case NavPhrase:
                     // The phrase index rides in the Market field, set as the second argument of
                     // Navigate when the phrase list is built.
-                    side.Haunt(HauntKind.Whisper, target, local.Market);
+                    side.Haunt(HauntKind.Whisper, target, cmd.Market);
                     _phrases = false;
                     break;
                 // Knock and flicker carry no phrase, so they pass 0.

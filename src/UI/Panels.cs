@@ -560,13 +560,13 @@ namespace AfterlifeArcade.UI
                     var b = side.MyBet(m);
                     if (b == null) continue;
                     any = true;
-                    var bb = b.Value;
+                    var bet = b.Value;
                     // Out-of-range stake or option indices read as 0 rather than throwing.
-                    int stake = bb.StakeIndex < book.Stakes.Length ? book.Stakes[bb.StakeIndex] : 0;
-                    int side_pool = bb.Option < m.Options.Count ? m.Options[bb.Option].Pool : 0;
+                    int stake = bet.StakeIndex < book.Stakes.Length ? book.Stakes[bet.StakeIndex] : 0;
+                    int optionPool = bet.Option < m.Options.Count ? m.Options[bet.Option].Pool : 0;
                     _sb.Append(ArcadeOverlay.Trim(Title(m, book), 18)).Append(": ")
-                        .Append(ArcadeOverlay.Trim(OptionName(m, bb.Option), 10)).Append(' ').Append(stake)
-                        .Append(" @").Append(SideTexts.Multiplier(m.TotalPool, side_pool)).Append('\n');
+                        .Append(ArcadeOverlay.Trim(OptionName(m, bet.Option), 10)).Append(' ').Append(stake)
+                        .Append(" @").Append(SideTexts.Multiplier(m.TotalPool, optionPool)).Append('\n');
                 }
             if (side.Pending.Count > 0)
             {

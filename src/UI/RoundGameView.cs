@@ -363,7 +363,7 @@ namespace AfterlifeArcade.UI
 
             // Stays true if the local slot is not among the rows, so a participant then hears the
             // good cue.
-            bool me = true;
+            bool localGood = true;
             // Rows pair result lines with participants by index. Whichever list is shorter limits
             // the rows.
             int rows = Mathf.Min(res.Lines.Length, m.Participants.Count);
@@ -390,12 +390,12 @@ namespace AfterlifeArcade.UI
                 sb.Append("</color>    ");
                 // In the quiz only a correct answer counts as good. In the other games, still
                 // being in counts as good.
-                if (i == m.LocalSlot) me = line.Correct || (line.Alive && m.Game != GameId.MonsterQuiz);
+                if (i == m.LocalSlot) localGood = line.Correct || (line.Alive && m.Game != GameId.MonsterQuiz);
             }
             ArcadeOverlay.SetText(_results, sb.ToString());
 
             // Spectators get no outcome cue.
-            if (m.IsParticipant) Sfx.Play(me ? SfxKind.Good : SfxKind.Bad);
+            if (m.IsParticipant) Sfx.Play(localGood ? SfxKind.Good : SfxKind.Bad);
         }
 
         // ------------------------------------------------------------------ chrome

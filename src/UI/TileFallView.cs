@@ -76,8 +76,8 @@ namespace AfterlifeArcade.UI
 
         public void Render(RenderState s, ArcadeOverlay overlay)
         {
-            var net = s.Client;
-            var match = net.Match;
+            var client = s.Client;
+            var match = client.Match;
             var tf = match?.TileFall;
             if (match == null || tf == null) return;
             var snap = tf.Latest;
@@ -89,7 +89,7 @@ namespace AfterlifeArcade.UI
             // Rebuild on a new match or a grid size change. The Build reset also restarts the
             // banner and countdown state.
             if (!ReferenceEquals(match, _built) || snap.Width != _w || snap.Height != _h)
-                Build(snap.Width, snap.Height, match.Participants.Count, net, match);
+                Build(snap.Width, snap.Height, match.Participants.Count, client, match);
 
             float dt = Time.unscaledDeltaTime;
             // Clamped to at least 1 so Timers / crack never divides by zero. A lower timer sits
@@ -182,7 +182,7 @@ namespace AfterlifeArcade.UI
             _wasAliveLocal = aliveLocal;
 
             if (snap.IsTag)
-                TagBanner(snap, tf, net, match);
+                TagBanner(snap, tf, client, match);
             else
             {
                 // Packs the banner inputs into one number so the text is rebuilt only when one
@@ -230,9 +230,9 @@ namespace AfterlifeArcade.UI
             // Milliseconds per tick, e.g. a tick rate of 20 gives 50; myTime is in tenths of a
             // second, so 37 IT ticks give 37 * 50 / 100 = 18, shown as "1.8 s". It is -1 for
             // spectators or a slot outside ItTicks.
-            int perTag = 1000 / Mathf.Max(1, (int)m.Start.TickRate);
+            int msPerTick = 1000 / Mathf.Max(1, (int)m.Start.TickRate);
             int myTime = v.IsParticipant && v.LocalSlot < snap.ItTicks.Length
-                ? snap.ItTicks[v.LocalSlot] * perTag / 100
+                ? snap.ItTicks[v.LocalSlot] * msPerTick / 100
                 : -1;
             // The 500000 offset keeps tag keys apart from the non-tag banner keys, so switching
             // modes always redraws. No IT (slot -1) still gives a distinct key.

@@ -4,7 +4,7 @@ namespace AfterlifeArcade.Core.Attribution;
 
 /// <summary>
 /// Picks WHAT killed from the <see cref="DeathFacts"/> — the rule ordering is the whole design.
-/// Exact attributions carry Engaged=false; heuristic picks and fallbacks carry Engaged=true.
+/// Exact attributions carry Approx=false; heuristic picks and fallbacks carry Approx=true.
 /// </summary>
 public static class KillerResolver
 {
@@ -38,7 +38,7 @@ public static class KillerResolver
 
     /// <summary>
     /// Every case returns at once, so the order of checks inside a case decides ties. Causes not
-    /// listed fall to Unknown with Engaged=true.
+    /// listed fall to Unknown with Approx=true.
     /// </summary>
     public static KillerResult Resolve(DeathFacts f)
     {
@@ -75,7 +75,7 @@ public static class KillerResolver
             case DeathCause.Electrocution:
             {
                 // A bees candidate gives an exact result. Without one, animation 3 still names
-                // Bees, but as Engaged.
+                // Bees, but as approx.
                 var bees = Pick(f, new[] { CandidateKind.Bees }, HeuristicRangeM);
                 return bees.HasValue
                     ? Exact(KillerTag.Bees)
@@ -161,7 +161,7 @@ public static class KillerResolver
         => new KillerResult(tag, approx: false);
 
     /// <summary>Heuristic window: nearest in-range candidate from the set, else the given
-    /// fallback tag; either way Engaged=true.</summary>
+    /// fallback tag; either way Approx=true.</summary>
     private static KillerResult Nearest(DeathFacts f, CandidateKind[] set, KillerTag fallback)
     {
         var pick = Pick(f, set, HeuristicRangeM);

@@ -97,39 +97,39 @@ public sealed class CountParade
         int reversePct = level < 3 ? 0 : (level < 7 ? 25 : 50);
 
         // These are the true target pairs and become TargetCount, capped at half the parade.
-        int decoys = System.Math.Min(total / 2, rng.Range(2, 4 + level / 2));
-        var safe = new List<(int rider, int mount)>();
-        for (int i = 0; i < decoys; i++) safe.Add((target, targetMount));
-        while (safe.Count < total)
+        int targetCount = System.Math.Min(total / 2, rng.Range(2, 4 + level / 2));
+        var pairs = new List<(int rider, int mount)>();
+        for (int i = 0; i < targetCount; i++) pairs.Add((target, targetMount));
+        while (pairs.Count < total)
         {
             // Fillers are near misses: the swapped pair, the right rider on the wrong mount, the
             // wrong rider on the right mount, either creature alone, or an unrelated pair. None of
             // them equals the target pair, so TargetCount stays exact.
             switch (rng.Next(6))
             {
-                case 0: safe.Add((targetMount, target)); break;            // the other rider
-                case 1: safe.Add((target, Other(rng, n, target, targetMount))); break;
-                case 2: safe.Add((Other(rng, n, target, targetMount), targetMount)); break;
-                case 3: safe.Add((rng.Next(2) == 0 ? target : targetMount, -1)); break; // one of the two without a mount
+                case 0: pairs.Add((targetMount, target)); break;            // the other rider
+                case 1: pairs.Add((target, Other(rng, n, target, targetMount))); break;
+                case 2: pairs.Add((Other(rng, n, target, targetMount), targetMount)); break;
+                case 3: pairs.Add((rng.Next(2) == 0 ? target : targetMount, -1)); break; // one of the two without a mount
                 default:
                 {
                     int a = Other(rng, n, target, targetMount);
                     // Excluding only `a` keeps a creature from riding itself.
-                    safe.Add((a, rng.Next(3) == 0 ? -1 : Other(rng, n, a, a)));
+                    pairs.Add((a, rng.Next(3) == 0 ? -1 : Other(rng, n, a, a)));
                     break;
                 }
             }
         }
         // Shuffling spreads the target pairs through the parade instead of leaving them at the
         // front.
-        rng.Shuffle(safe);
+        rng.Shuffle(pairs);
 
-        var entries = new List<ParadeEntry>(safe.Count);
+        var entries = new List<ParadeEntry>(pairs.Count);
         // Entries get evenly spaced slots, each shifted by up to 35% of a slot. At level 5,
         // 9250/19 gives about 487 ms per slot and a jitter of 170.
-        double slot = (double)windowMs / safe.Count;
+        double slot = (double)windowMs / pairs.Count;
         int end = 0;
-        for (int i = 0; i < safe.Count; i++)
+        for (int i = 0; i < pairs.Count; i++)
         {
             int jitter = (int)(slot * 0.35);
             int start = (int)(i * slot) + (jitter > 0 ? rng.Range(-jitter, jitter) : 0);
@@ -138,7 +138,7 @@ public sealed class CountParade
             // Crossing time varies by up to 1/8 of the base, e.g. 2800 ± 350.
             int cross = baseCross + rng.Range(-baseCross / 8, baseCross / 8);
             bool reverse = reversePct > 0 && rng.Next(100) < reversePct;
-            entries.Add(new ParadeEntry(start, cross, rng.Next(lanes), safe[i].rider, safe[i].mount, reverse));
+            entries.Add(new ParadeEntry(start, cross, rng.Next(lanes), pairs[i].rider, pairs[i].mount, reverse));
             // The duration ends when the last creature finishes crossing, which can be later than
             // windowMs.
             end = System.Math.Max(end, start + cross);
@@ -146,7 +146,7 @@ public sealed class CountParade
         // Jitter can swap neighbours, so entries are re-sorted by start time.
         entries.Sort((x, y) => x.StartMs.CompareTo(y.StartMs));
 
-        return new CountParade(target, targetMount, lanes, end, entries, decoys);
+        return new CountParade(target, targetMount, lanes, end, entries, targetCount);
     }
 
     /// <summary>

@@ -122,23 +122,23 @@ public static class SideTexts
         foreach (var e in s.Entries)
             if (e.Slot == localSlot) mine = e;
         if (mine is null) return null;
-        var e2 = mine.Value;
+        var entry = mine.Value;
         var title = MarketTitle(s.MarketKind, s.Subject, haulLine, nameOf);
         // An option index beyond OptionValues prints "?" instead of throwing.
-        var option = e2.Option < s.OptionValues.Length ? OptionText(s.MarketKind, s.OptionValues[e2.Option], nameOf) : "?";
-        if (e2.Refund)
+        var option = entry.Option < s.OptionValues.Length ? OptionText(s.MarketKind, s.OptionValues[entry.Option], nameOf) : "?";
+        if (entry.Refund)
         {
             // Any refund on a market that was neither partially refunded nor refunded is reported
             // as "too late".
             var why = s.Result == SettleResult.PartialRefund ? "cancelled" : s.Result == SettleResult.Refunded ? "no result" : "too late";
-            return "Refunded " + e2.Stake + " Ecto (" + why + "): " + title + ", " + option;
+            return "Refunded " + entry.Stake + " Ecto (" + why + "): " + title + ", " + option;
         }
-        if (e2.Amount > 0)
+        if (entry.Amount > 0)
         {
             good = true;
-            return "Won " + e2.Amount + " Ecto: " + title + ", " + option;
+            return "Won " + entry.Amount + " Ecto: " + title + ", " + option;
         }
-        return "Lost " + e2.Stake + " Ecto: " + title + ", " + option;
+        return "Lost " + entry.Stake + " Ecto: " + title + ", " + option;
     }
 
     public static string RoundSummary(BetBookMsg book, IReadOnlyList<BingoWinMsg> wins, int localSlot, string? livingLine, System.Func<int, string> nameOf)
