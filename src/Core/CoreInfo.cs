@@ -5,7 +5,7 @@ namespace AfterlifeArcade.Core
         /// <summary>
         /// Reported in the load log line through Describe.
         /// </summary>
-        public const int FormatVersion = 5;
+        public const int FormatVersion = Net.Protocol.Version;
 
         public static string Describe()
         {

@@ -151,11 +151,11 @@ namespace AfterlifeArcade.Events
             foreach (var mine in _mines)
             {
                 // A mine counts only if it went off within 2500 ms and 6 units of the death point.
-                if (now - mine.Ms <= 2500 && Vector3.Distance(mine.At, where) <= 6f)
+                if (now - mine.Ms <= KillerResolver.MineWindowMs && Vector3.Distance(mine.At, where) <= KillerResolver.MineRangeM)
                     facts.MineNearby = true;
             }
             (int Attacker, long Ms) hit;
-            if (_lastHit.TryGetValue(playerId, out hit) && now - hit.Ms <= 2000)
+            if (_lastHit.TryGetValue(playerId, out hit) && now - hit.Ms <= KillerResolver.TeamkillWindowMs)
                 facts.RecentPlayerHit = true;
             KillerResult guess = KillerResolver.Resolve(facts);
 

@@ -896,7 +896,7 @@ namespace AfterlifeArcade.UI
                 else
                     _sb.Append("<color=#").Append(ArcadeTheme.Hex(ArcadeTheme.Bad)).Append(">Version mismatch</color>\n")
                        .Append("The host runs AfterlifeArcade protocol v").Append(c.HostProtocol)
-                       .Append(", you have v").Append(5)
+                       .Append(", you have v").Append(Protocol.Version)
                        .Append(".\nEveryone in the lobby needs the same version. Solo practice still works.");
                 return _sb.ToString();
             }

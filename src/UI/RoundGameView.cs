@@ -176,7 +176,7 @@ namespace AfterlifeArcade.UI
 
             // The parade starts 1500 ms after the prompt. Until then elapsed is negative and the
             // hint reads "get ready".
-            long start = r.Prompt.StartAtMs + 1500;
+            long start = r.Prompt.StartAtMs + CountRules.ReadMs;
             long elapsed = s.ServerMs - start;
             // Before the first layout pass the rect can be zero-sized, so fixed sizes stand in.
             // The lane count is floored at 1 to avoid dividing by zero.

@@ -32,7 +32,7 @@ namespace AfterlifeArcade.UI
         private readonly TextMeshProUGUI _banner;
         private readonly TextMeshProUGUI _big;
         private readonly Image[] _tiles = new Image[MaxGrid * MaxGrid];
-        private readonly Token[] _tokens = new Token[8];
+        private readonly Token[] _tokens = new Token[SnapshotCodec.MaxPlayers];
         private int _w;
         private int _h;
         private float _cell;

@@ -18,12 +18,12 @@ namespace AfterlifeArcade.Core.Bingo
         public static BingoCard Generate(ulong seed, int size, BingoContext ctx, bool companyPool = true)
         {
             if (ctx == null) throw new ArgumentNullException(nameof(ctx));
-            size = Math.Max(3, Math.Min(5, size));
+            size = Math.Max(LineDetector.MinSize, Math.Min(LineDetector.MaxSize, size));
 
             var pool = Pool(ctx, companyPool);
             // Company rounds are small. A 5x5 needs 24 and a 4x4 needs
             // 16. Fall back to 4x4, then 3x3, rather than refusing.
-            for (int s = size; s >= 3; s--)
+            for (int s = size; s >= LineDetector.MinSize; s--)
             {
                 int cells = Cells(s);
                 if (pool.Count >= cells) return Build(seed, s, pool);

@@ -28,12 +28,12 @@ namespace AfterlifeArcade.Core.Events
         /// The low six bits hold the killer tag and bit 7 the approx mark. Example: flags 0x85
         /// gives tag 5, approx.
         /// </summary>
-        public KillerTag Killer => (KillerTag)(Flags & 63);
-        public bool Approx => (Flags & 128) != 0;
+        public KillerTag Killer => (KillerTag)(Flags & GameEvents.KillerMask);
+        public bool Approx => (Flags & GameEvents.ApproxFlag) != 0;
         /// <summary>
         /// Slot 255 means the row has no subject.
         /// </summary>
-        public bool HasSubject => Subject != 255;
+        public bool HasSubject => Subject != GameEvents.NoSubject;
         public override string ToString() => $"#{Seq} {Kind}{(HasSubject ? $" p{Subject}" : "")}{(Kind == GameEventKind.Death ? $" {Killer}{(Approx ? "~" : "")}" : "")}";
     }
 
@@ -89,7 +89,7 @@ namespace AfterlifeArcade.Core.Events
             if (kind == GameEventKind.Death)
             {
                 // Unpacked with the same bit layout as GameEventRow.Killer and Approx.
-                AppendDeath(subject, (KillerTag)(flags & 63), (flags & 128) != 0, nowMs, added);
+                AppendDeath(subject, (KillerTag)(flags & GameEvents.KillerMask), (flags & GameEvents.ApproxFlag) != 0, nowMs, added);
                 return;
             }
             Add(kind, subject, flags, added);

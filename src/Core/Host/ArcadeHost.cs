@@ -114,7 +114,7 @@ namespace AfterlifeArcade.Core.Host
                 // Only the first mismatch from a sender gets a reject reply. ClientDisconnected
                 // clears the entry, so a reconnect can be told again.
                 if (_rejected.Add(sender))
-                    Send(new[] { sender }, new RejectMsg { Reason = RejectReason.VersionMismatch, HostProtocol = 5 });
+                    Send(new[] { sender }, new RejectMsg { Reason = RejectReason.VersionMismatch, HostProtocol = Protocol.Version });
                 return;
             }
             // Only client-to-host kinds are accepted. A host-to-client message sent back to the
@@ -298,7 +298,7 @@ namespace AfterlifeArcade.Core.Host
             bool fresh = _lobby.Find(sender) == null;
             if (!_lobby.Join(sender, Name(sender), optedIn, nowMs, _lobbyEvents))
             {
-                Send(new[] { sender }, new RejectMsg { Reason = RejectReason.LobbyFull, HostProtocol = 5 });
+                Send(new[] { sender }, new RejectMsg { Reason = RejectReason.LobbyFull, HostProtocol = Protocol.Version });
                 return;
             }
             ProcessLobbyEvents(nowMs);
@@ -552,7 +552,7 @@ namespace AfterlifeArcade.Core.Host
             foreach (var m in _lobby.Members)
             {
                 // The roster carries at most 32 members; the rest are left out of the frame.
-                if (roster.Members.Count >= 32) break;
+                if (roster.Members.Count >= RosterMsg.MaxMembers) break;
                 RosterFlags f = RosterFlags.None;
                 if (m.OptedIn) f |= RosterFlags.OptedIn;
                 if (_lobby.IsParticipant(m.Id)) f |= RosterFlags.Participant;

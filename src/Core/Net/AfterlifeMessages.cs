@@ -204,7 +204,7 @@ namespace AfterlifeArcade.Core.Net
         {
             // 200 matches the cap RoundSim puts on prompts and fits the one byte length written
             // below. The throw comes before any write, so no partial message goes out.
-            if (Payload.Length > 200) throw new ArgumentOutOfRangeException(nameof(Payload));
+            if (Payload.Length > Core.Rounds.RoundPrompt.MaxPayload) throw new ArgumentOutOfRangeException(nameof(Payload));
             w.Byte(MatchId);
             w.Byte(Round);
             w.Byte(MaxRounds);
@@ -224,7 +224,7 @@ namespace AfterlifeArcade.Core.Net
             ShowMs = r.UShort();
             AnswerMs = r.UShort();
             // Read applies the same 200 byte cap that Write enforces.
-            Payload = r.Bytes(r.Count(200));
+            Payload = r.Bytes(r.Count(Core.Rounds.RoundPrompt.MaxPayload));
         }
     }
 

@@ -29,7 +29,7 @@ namespace AfterlifeArcade.Core.Net
             StakeIndex = r.Byte();
             // Option must be below 32 and StakeIndex must name one of at most four stakes. The
             // market id is not checked here.
-            if (Option >= 32 || StakeIndex >= 4)
+            if (Option >= BetsConfig.MaxOptions || StakeIndex >= BetsConfig.MaxStakes)
                 throw new PacketFormatException("bad bet");
         }
     }
@@ -113,7 +113,7 @@ namespace AfterlifeArcade.Core.Net
             // For deaths, the low six bits of flags are a killer tag that must be known. Bit 0x40
             // is never allowed, and bit 0x80 passes unchecked.
             if (kind == GameEventKind.Death &&
-                !Attribution.KillerTags.IsKnown((Attribution.KillerTag)(byte)(flags & 0x3F)))
+                !Attribution.KillerTags.IsKnown((Attribution.KillerTag)(byte)(flags & GameEvents.KillerMask)))
                 throw new PacketFormatException("bad killer");
             if ((flags & 0x40) != 0) throw new PacketFormatException("bad event flags");
             Row = new GameEventRow(seq, kind, subject, flags);
@@ -215,7 +215,7 @@ namespace AfterlifeArcade.Core.Net
         {
             // The caps match the reader's: 4 stakes, 64 markets and 32 rows. One exception covers
             // all three.
-            if (Stakes.Length > 4 || Markets.Count > MaxMarkets || Rows.Count > MaxRows)
+            if (Stakes.Length > BetsConfig.MaxStakes || Markets.Count > MaxMarkets || Rows.Count > MaxRows)
                 throw new ArgumentOutOfRangeException(nameof(Markets));
             w.UShort(Revision);
             w.Byte(RoundId);
@@ -280,7 +280,7 @@ namespace AfterlifeArcade.Core.Net
                 throw new PacketFormatException("bad book flags");
             // Stakes must be read before the markets, because each bet's StakeIndex is checked
             // against this count.
-            int nStakes = r.Count(4);
+            int nStakes = r.Count(BetsConfig.MaxStakes);
             Stakes = new ushort[nStakes];
             for (int i = 0; i < nStakes; i++) Stakes[i] = r.UShort();
             HaulLine = r.UShort();
@@ -351,7 +351,7 @@ namespace AfterlifeArcade.Core.Net
         internal override void Write(PacketWriter w)
         {
             // These are the same caps the reader uses: 32 option values and 64 entries.
-            if (OptionValues.Length > 32 || Entries.Count > MaxEntries)
+            if (OptionValues.Length > BetsConfig.MaxOptions || Entries.Count > MaxEntries)
                 throw new ArgumentOutOfRangeException(nameof(Entries));
             w.Byte(RoundId);
             w.Byte(MarketId);
@@ -386,7 +386,7 @@ namespace AfterlifeArcade.Core.Net
             if ((byte)Result < (byte)SettleResult.Won || (byte)Result > (byte)SettleResult.PartialRefund)
                 throw new PacketFormatException("bad result");
             WinMask = r.UInt();
-            int nOptions = r.Count(32);
+            int nOptions = r.Count(BetsConfig.MaxOptions);
             OptionValues = r.Bytes(nOptions);
             int n = r.Count(MaxEntries);
             Entries = new List<SettledEntry>(n);

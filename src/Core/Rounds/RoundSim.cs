@@ -85,7 +85,7 @@ namespace AfterlifeArcade.Core.Rounds
         /// the deadline, out of the game, already answered, or an oversized payload.</summary>
         public bool Submit(ulong playerId, int round, byte[] payload, int answerMs, long nowMs)
         {
-            if (IsFinished || !IsRoundOpen || round != Round || payload == null || payload.Length > 64) return false;
+            if (IsFinished || !IsRoundOpen || round != Round || payload == null || payload.Length > Net.RoundAnswerMsg.MaxPayload) return false;
             // An answer that arrives exactly at DeadlineMs is still accepted.
             if (nowMs > DeadlineMs) return false;
             int slot = SlotOf(playerId);
@@ -130,7 +130,7 @@ namespace AfterlifeArcade.Core.Rounds
                 _rules.MakePrompt(prompt, alive, _rng);
                 // 200 is the payload cap of RoundPromptMsg. Throwing here stops an oversized
                 // prompt before it becomes the current one.
-                if (prompt.Payload.Length > 200)
+                if (prompt.Payload.Length > RoundPrompt.MaxPayload)
                 {
                     throw new InvalidOperationException("prompt payload too large");
                 }

@@ -106,7 +106,7 @@ namespace AfterlifeArcade.Core.Side
         /// <summary>
         /// Only options 0 to 31 fit the 32-bit mask; any other option reads as not locked.
         /// </summary>
-        public static bool IsLocked(BookMarket m, int option) { return option >= 0 && option < 32 && (m.LockedMask & (1 << option)) != 0; }
+        public static bool IsLocked(BookMarket m, int option) { return option >= 0 && option < BetsConfig.MaxOptions && (m.LockedMask & (1 << option)) != 0; }
 
         /// <summary>This client's latest death this round, else null.</summary>
         public GameEventRow? MyDeath { get; private set; }

@@ -150,7 +150,7 @@ namespace AfterlifeArcade.Core.Side
             _rows.Clear();
             // Out-of-range subjects, including the -1 passed from Settle, are logged as 255,
             // meaning no single player. That is why player slots elsewhere stop at 254.
-            Log.Append(kind, subject < 0 || subject > 254 ? (byte)255 : (byte)subject, 0, nowMs, _rows);
+            Log.Append(kind, subject < 0 || subject > 254 ? GameEvents.NoSubject : (byte)subject, 0, nowMs, _rows);
             if (_rows.Count == 0) return;
             Stats.EventsLogged += _rows.Count;
             Trace?.Invoke($"bus: seq={_rows[0].Seq} kind={kind}" + (subject >= 0 ? $" player={subject}" : ""));
@@ -334,7 +334,7 @@ namespace AfterlifeArcade.Core.Side
             {
                 // This rounds the remaining cooldown up to whole seconds and clamps it at 65535,
                 // so 1500 ms becomes 2 and 0 stays 0.
-                fx.CooldownS = (ushort)Math.Min(65535L, (Haunts.CooldownLeft(from, h.Haunt, nowMs) + 999L) / 1000L);
+                fx.CooldownS = (ushort)Math.Min(ushort.MaxValue, (Haunts.CooldownLeft(from, h.Haunt, nowMs) + 999L) / 1000L);
                 Send(new[] { sender }, fx);
                 return;
             }
@@ -353,7 +353,7 @@ namespace AfterlifeArcade.Core.Side
             foreach (var slot in _world.PlayerSlots())
             {
                 // The 32-row cap counts only rows added; skipped slots do not use it up.
-                if (msg.Lines.Count >= 32) break;
+                if (msg.Lines.Count >= CareerMsg.MaxRows) break;
                 if (slot < 0 || slot > 254) continue;
                 var rec = Career.Get(_world.KeyOf(slot), _world.NameOf(slot));
                 var tk = rec.TopKiller(out int tkCount);
@@ -371,7 +371,7 @@ namespace AfterlifeArcade.Core.Side
         /// <summary>
         /// Negative values become 0 and large ones saturate at 65535.
         /// </summary>
-        static ushort U16(int v) => (ushort)Math.Max(0, Math.Min(65535, v));
+        static ushort U16(int v) => (ushort)Math.Max(0, Math.Min(ushort.MaxValue, v));
 
         void OnSideRequest(ulong sender, SideRequestMsg req, long nowMs)
         {
@@ -449,7 +449,7 @@ namespace AfterlifeArcade.Core.Side
         {
             RoundId = _roundId, Winner = w.Card.Slot, LineMask = w.Card.Lines,
             Rank = (byte)Math.Max(1, Math.Min(255, w.Card.Rank)),
-            Ecto = (ushort)Math.Max(0, Math.Min(65535, w.Ecto)),
+            Ecto = (ushort)Math.Max(0, Math.Min(ushort.MaxValue, w.Ecto)),
         };
 
         void SendSettlements()
@@ -471,7 +471,7 @@ namespace AfterlifeArcade.Core.Side
                 };
                 foreach (var p in s.Payouts)
                 {
-                    if (msg.Entries.Count >= 64) break;
+                    if (msg.Entries.Count >= BetSettledMsg.MaxEntries) break;
                     msg.Entries.Add(new SettledEntry { Slot = p.Slot, Option = p.Option, Stake = Clamp16(p.Stake), Amount = Clamp16(p.Amount), Refund = p.Refund });
                 }
                 Send(mods, msg);
@@ -481,7 +481,7 @@ namespace AfterlifeArcade.Core.Side
         static byte[] OptionValues(BetMarket m)
         {
             // Option values are capped at 32 to match the 32-bit masks in the book.
-            int n = Math.Min(m.Options.Count, 32);
+            int n = Math.Min(m.Options.Count, BetsConfig.MaxOptions);
             var v = new byte[n];
             for (int i = 0; i < n; i++) v[i] = m.Options[i].Value;
             return v;
@@ -528,11 +528,11 @@ namespace AfterlifeArcade.Core.Side
                 // Final markets are skipped before the cap is checked, so up to 64 open markets
                 // are listed.
                 if (m.IsFinal) continue;
-                if (msg.Markets.Count >= 64) break;
+                if (msg.Markets.Count >= BetBookMsg.MaxMarkets) break;
                 var bm = new BookMarket { Id = m.Id, Kind = m.Kind, Status = m.Status, Subject = m.Subject };
                 // The i < 32 cap keeps the mask shifts valid; C# masks a uint shift count to five
                 // bits, so 1u << 32 would equal 1u and set the wrong bit.
-                for (int i = 0; i < m.Options.Count && i < 32; i++)
+                for (int i = 0; i < m.Options.Count && i < BetsConfig.MaxOptions; i++)
                 {
                     var o = m.Options[i];
                     if (o.Void) bm.VoidMask |= 1u << i;
@@ -541,14 +541,14 @@ namespace AfterlifeArcade.Core.Side
                 }
                 foreach (var o in m.Bets)
                 {
-                    if (bm.Bets.Count >= 64) break;
+                    if (bm.Bets.Count >= BetBookMsg.MaxBets) break;
                     bm.Bets.Add(new BookBet { Slot = o.BettorSlot, Option = o.Option, StakeIndex = o.StakeIndex });
                 }
                 msg.Markets.Add(bm);
             }
             foreach (var slot in _world.PlayerSlots())
             {
-                if (msg.Rows.Count >= 32) break;
+                if (msg.Rows.Count >= BetBookMsg.MaxRows) break;
                 if (slot < 0 || slot > 254) continue;
                 var key = _world.KeyOf(slot);
                 var card = Bingo.CardOf(key);
@@ -615,7 +615,7 @@ namespace AfterlifeArcade.Core.Side
             return true;
         }
 
-        static ushort Clamp16(int v) => (ushort)Math.Max(0, Math.Min(65535, v));
+        static ushort Clamp16(int v) => (ushort)Math.Max(0, Math.Min(ushort.MaxValue, v));
 
         /// <summary>Queue one encoded packet for the given clients. The single choke between the side
         /// classes and the wire.</summary>

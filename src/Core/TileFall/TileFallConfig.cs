@@ -81,7 +81,7 @@ public sealed class TileFallConfig
         if (CoyoteTicks is < 0 or > 20) throw new ArgumentException("CoyoteTicks must be 0..20");
         if (MaxQueuedInputs is < 1 or > 16) throw new ArgumentException("MaxQueuedInputs must be 1..16");
         // Matches SnapshotCodec.MaxPlayers. Larger sessions could not be encoded.
-        if (MaxPlayers is < 1 or > 8) throw new ArgumentException("MaxPlayers must be 1..8");
+        if (MaxPlayers is < 1 or > SnapshotCodec.MaxPlayers) throw new ArgumentException("MaxPlayers must be 1..8");
         if (ZapTicks is < 1 or > 255 || DodgeMinEveryTicks < 1 || DodgeFirstEveryTicks < DodgeMinEveryTicks)
             throw new ArgumentException("bad Dodge timing");
         // The warning must fit inside the crack time.

@@ -64,7 +64,7 @@ public static class SnapshotCodec
     {
         // The tick travels as a ushort, so wider values are rejected rather than truncated. This
         // matches MaxDurationTicks being capped at ushort.MaxValue.
-        if (s.Tick < 0 || s.Tick > 0xFFFF) throw new ArgumentOutOfRangeException(nameof(s), "tick out of range");
+        if (s.Tick < 0 || s.Tick > ushort.MaxValue) throw new ArgumentOutOfRangeException(nameof(s), "tick out of range");
         if (s.Players.Length > MaxPlayers) throw new ArgumentOutOfRangeException(nameof(s), "too many players");
         int n = s.Width * s.Height;
         if (s.Tiles.Length != n || s.Timers.Length != n) throw new ArgumentException("tile arrays do not match width*height");
