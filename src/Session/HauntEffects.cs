@@ -44,8 +44,7 @@ namespace AfterlifeArcade.Session
                     if (localDead) ghostNotice(from + " knocked next to " + GameBridge.NameOfSlot(fx.Target));
                     break;
                 case HauntKind.Flicker:
-                    var rm = RoundManager.Instance;
-                    rm?.FlickerLights(true, false);
+                    RoundManager.Instance?.FlickerLights(true, false);
                     if (localDead) ghostNotice(from + " flickered the lights");
                     break;
             }

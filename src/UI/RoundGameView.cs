@@ -357,7 +357,7 @@ namespace AfterlifeArcade.UI
                 default:
                     QuizRules.Clue(r.Prompt, out int[] opts);
                     // Truth is clamped to 0..3 before indexing the four options.
-                    sb.Append("It was the <b>").Append(QuizRules.Monsters[opts[Mathf.Clamp((int)res.Truth, 0, 3)]]).Append("</b>.\n");
+                    sb.Append("It was the <b>").Append(QuizRules.Monsters[opts[Mathf.Clamp(res.Truth, 0, 3)]]).Append("</b>.\n");
                     break;
             }
 

@@ -95,7 +95,7 @@ namespace AfterlifeArcade.UI
             // Clamped to at least 1 so Timers / crack never divides by zero. A lower timer sits
             // closer to CrackEnd, e.g. timer 3 of 12 gives 0.25 of the way from CrackEnd toward
             // CrackStart.
-            int crack = Mathf.Max(1, (int)match.Start.CrackTicks);
+            int crack = Mathf.Max(1, match.Start.CrackTicks);
             // Runs from 0 to 1 at 14 rad/s, about 2.2 pulses a second.
             float pulse = 0.5f + 0.5f * Mathf.Sin(Time.realtimeSinceStartup * 14f);
 
@@ -230,7 +230,7 @@ namespace AfterlifeArcade.UI
             // Milliseconds per tick, e.g. a tick rate of 20 gives 50; myTime is in tenths of a
             // second, so 37 IT ticks give 37 * 50 / 100 = 18, shown as "1.8 s". It is -1 for
             // spectators or a slot outside ItTicks.
-            int msPerTick = 1000 / Mathf.Max(1, (int)m.Start.TickRate);
+            int msPerTick = 1000 / Mathf.Max(1, m.Start.TickRate);
             int myTime = v.IsParticipant && v.LocalSlot < snap.ItTicks.Length
                 ? snap.ItTicks[v.LocalSlot] * msPerTick / 100
                 : -1;

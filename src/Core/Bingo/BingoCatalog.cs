@@ -79,11 +79,10 @@ namespace AfterlifeArcade.Core.Bingo
                 // kind is a per-pass local so each lambda captures its own enemy. The for-loop
                 // variable k is shared by every pass.
                 var kind = EnemyFor(k);
-                var tag = k;
                 // The square id is the KillerTag's numeric value cast to BingoSquare. Tags from
                 // Bracken to CadaverBloom must share numbers with their BingoSquare entries.
                 Death((BingoSquare)k, "Killed by " + KillerTags.Name(k),
-                    c => !c.IsCompany && c.Enemies.Contains(kind), false, tag);
+                    c => !c.IsCompany && c.Enemies.Contains(kind), false, k);
             }
 
             // map

@@ -357,7 +357,7 @@ public sealed class QuizRules : IRoundRules
         // long as this instance does.
         do
         {
-            clue = (int)rng.Next(Clues.Length);
+            clue = rng.Next(Clues.Length);
         } while (_asked.Contains(clue) && ++guard < 64);
         _asked.Add(clue);
 
@@ -366,7 +366,7 @@ public sealed class QuizRules : IRoundRules
         // Adds three distinct distractors besides the true monster.
         while (options.Count < 4)
         {
-            int m = (int)rng.Next(Monsters.Length);
+            int m = rng.Next(Monsters.Length);
             if (!options.Contains(m)) options.Add(m);
         }
         // Shuffling keeps the correct answer from always being option 0.
