@@ -14,7 +14,7 @@ using UnityEngine.Events;
 
 namespace AfterlifeArcade.Session;
 
-/// <summary>Per-process glue between <see cref="ArcadePlugin"/> and the client/overlay/input pieces.</summary>
+/// <summary>Per-process glue between <see cref="Plugin"/> and the client/overlay/input pieces.</summary>
 internal static class ArcadeSession
 {
     private static ArcadeConfig _cfg = null!;

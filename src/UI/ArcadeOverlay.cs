@@ -98,7 +98,7 @@ namespace AfterlifeArcade.UI
         private int _lobbyKey = -1;
         private string _lobbyText = "";
 
-        // Per-render cache so the Cached/Core methods close over no locals.
+        // Per-render cache so the Cached methods close over no locals.
         private RenderState _rs;
         private IArcadeInput _menuInput;
 

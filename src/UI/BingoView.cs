@@ -13,8 +13,8 @@ using UnityEngine.UI;
 namespace AfterlifeArcade.UI
 {
     /// <summary>
-    /// Ghost Bingo card and event feed on the Side. Not an ArcadeSection of its own: it renders from
-    /// <see cref="SideClient"/> state under <see cref="GhostSideView"/>'s tabs.
+    /// Ghost Bingo card and event feed on the Side. Not an <see cref="IGameView"/> of its own: it renders from
+    /// <see cref="SideClient"/> state under <see cref="ArcadeOverlay"/>'s tabs.
     /// Everything is built once; refreshing is version-gated, so a frame with no change costs a
     /// version compare. The grid tracks the card's size rather than assuming 5x5.
     /// </summary>

@@ -58,7 +58,7 @@ namespace AfterlifeArcade.UI
         {
             OverlayCommand cmd = _menu.Handle(input);
             // Any command other than a nav code goes straight back to the caller.
-            if (cmd.Kind != OverlayCommandKind.BetNav) return cmd;   // only Submit/Cancel
+            if (cmd.Kind != OverlayCommandKind.BetNav) return cmd;
             int target = Target();
             switch (cmd.Nav)
             {

@@ -12,7 +12,7 @@ public static class GameEvents
     /// <summary>The sentinel for "nobody".</summary>
     public const byte NoSubject = 255;
 
-    /// <summary>Six bits of killer tag in <see cref="GameEventRow.Data"/> on death events.</summary>
+    /// <summary>Six bits of killer tag in <see cref="GameEventRow.Flags"/> on death events.</summary>
     public const byte KillerMask = 0b0011_1111;
 
     /// <summary>Set when a credited death's opening hit was a GUESS rather than a known one.</summary>

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace AfterlifeArcade.Core.TileFall;
 
 /// <summary>
-/// Decides what render-tick the client displays. Targets <c>target</c> ticks of
+/// Decides what render-tick the client displays. Targets <see cref="TargetDelayTicks"/> ticks of
 /// buffered snapshot lag and speeds up or slows down gently around it. A gap too
 /// far beyond the target resyncs instead of warping through the intermediate
 /// positions.
