@@ -32,7 +32,7 @@ namespace AfterlifeArcade.Session
         internal ArcadeHost Core => _host;
         internal SideGamesHost Side => _side;
 
-        /// <summary>The side-games core, or null when none of the ideas are enabled or
+        /// <summary>The side-games core, or null when none of the side games are enabled or
         /// the optional modules are unavailable on this setup --
         /// the arcade itself never depends on it.</summary>
         private SideGamesHost CreateSide(ArcadeConfig acfg)
